@@ -31,6 +31,7 @@ namespace DynamicStorageMeatRack
         MeatCount60,
         MeatCount100,
         AlwaysFull,
+        Default = OccupiedSlots50Percent,
     }
 
     internal enum MeatRackBehaviour

@@ -12,14 +12,6 @@ using UnityEngine;
 // prefabs, and the storage-class lookups built on it.
 namespace DynamicStorageMeatRack
 {
-    // Storage class of a catalogued meat or fish prefab.
-    internal enum MeatStorageClass
-    {
-        Unassigned,
-        Raw,
-        Cooked
-    }
-
     internal sealed class MeatDefinition
     {
         internal readonly string PrefabName;
