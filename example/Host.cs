@@ -82,6 +82,7 @@ namespace Example
             catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
             {
                 Console.WriteLine("? " + ex.Message + " (type help)");
+                return;
             }
             UnityStub.Step(FramesPerCommand);
             if (a[0] == "look")

@@ -96,6 +96,9 @@ public static class GameWorld
         Player.m_localPlayer = player;
         player.LearnMaterial("$item_wood");
         player.LearnMaterial("$item_stone");
+        // In play the game hides and locks the cursor.
+        Cursor.visible = false;
+        Cursor.lockState = CursorLockMode.Locked;
     }
 
     public static ItemDrop.ItemData CreateItem(string prefabName, int stack = 1)

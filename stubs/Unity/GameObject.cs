@@ -102,15 +102,6 @@ public sealed class GameObject : Object
         return default(T);
     }
 
-    public Component GetComponent(Type type)
-    {
-        foreach (Component c in components)
-        {
-            if (type.IsInstanceOfType(c)) return c;
-        }
-        return null;
-    }
-
     public T[] GetComponents<T>()
     {
         var list = new List<T>();
@@ -175,7 +166,6 @@ public class Component : Object
         set { if (gameObjectValue != null) gameObjectValue.name = value; else base.name = value; }
     }
     public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
     public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectValue.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectValue.GetComponentsInChildren<T>(includeInactive);

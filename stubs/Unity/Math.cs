@@ -33,7 +33,6 @@ public struct Vector2Int
     public int x, y;
     public Vector2Int(int x, int y) { this.x = x; this.y = y; }
     public static Vector2Int zero => new Vector2Int(0, 0);
-    public static Vector2Int one => new Vector2Int(1, 1);
     public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
     public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);

@@ -6,7 +6,9 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-// The host's frame loop (not part of real Unity).
+// The host's frame loop (not part of real Unity). Each frame: frameCount++, time and unscaledTime += FrameSeconds;
+// keys pressed before it are down during it; pending Start, then Update, then LateUpdate on every active enabled
+// MonoBehaviour in creation order; then coroutines resume (null: next frame; WaitForSecondsRealtime: unscaledTime).
 public static class UnityStub
 {
     public static float FrameSeconds { get; set; } = 0.1f;
