@@ -25,7 +25,6 @@ namespace Example
         public static readonly List<GameObject> Placed = new List<GameObject>();
         public static BaseUnityPlugin Plugin { get; private set; }
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        private static List<Selectable> controls = new List<Selectable>();
 
         public const string Help = @"Commands (racks and other placed pieces are numbered from 1):
   learn <item>                        the player learns an item
@@ -202,14 +201,17 @@ namespace Example
                 Transform hanging = visual.Find("DSMR_HangingMeatVisuals");
                 for (int i = 0; hanging && i < hanging.childCount; i++)
                 {
-                    Console.WriteLine("  hanging " + hanging.GetChild(i).name + ": " + Describe(hanging.GetChild(i)));
+                    Transform meat = hanging.GetChild(i);
+                    Transform pose = meat.Find("VariationPivot/CalibratedBasePose");
+                    Console.WriteLine("  hanging " + meat.name + ": position " + V(meat.localPosition) +
+                        (pose ? ", meat scale " + (pose.parent.localScale.x * pose.localScale.x).ToString("0.###", Inv) : ""));
                 }
             }
         }
 
         private static void ListControls()
         {
-            controls = Window() ? Window().GetComponentsInChildren<Selectable>().ToList() : new List<Selectable>();
+            List<Selectable> controls = Controls();
             if (controls.Count == 0)
             {
                 Console.WriteLine("No editor window is open");
@@ -221,8 +223,13 @@ namespace Example
             {
                 Console.WriteLine("  " + (i + 1) + ". " + Caption(controls[i]) + (controls[i].interactable ? "" : " (disabled)"));
             }
-            Text status = texts.LastOrDefault(t => t.transform.parent == Window().transform);
-            Console.WriteLine("Status: " + (status ? status.text : ""));
+            Console.WriteLine("Status: " + Status());
+        }
+
+        private static string Status()
+        {
+            Text status = Window() ? Window().GetComponentsInChildren<Text>().LastOrDefault(t => t.transform.parent == Window().transform) : null;
+            return status ? status.text : "";
         }
 
         private static string Caption(Selectable control)
@@ -248,8 +255,14 @@ namespace Example
             return label ? "\"" + label.text + "\" " : "";
         }
 
+        private static List<Selectable> Controls()
+        {
+            return Window() ? Window().GetComponentsInChildren<Selectable>().ToList() : new List<Selectable>();
+        }
+
         private static void Work(string cmd, string[] a, string line)
         {
+            List<Selectable> controls = Controls();
             int index = I(a[1]) - 1;
             if (index < 0 || index >= controls.Count || !controls[index])
             {
@@ -263,6 +276,7 @@ namespace Example
                 return;
             }
             string caption = Caption(control);
+            string status = Status();
             if (cmd == "click" && control is Button button) button.onClick.Invoke();
             else if (cmd == "toggle" && control is Toggle toggle) toggle.isOn = !toggle.isOn;
             else if (cmd == "slide" && control is Slider slider) slider.value = F(a[2]);
@@ -276,6 +290,10 @@ namespace Example
                 return;
             }
             Console.WriteLine(cmd + " " + a[1] + ": " + caption + (control ? " -> " + Caption(control) : ""));
+            if (Status() != status)
+            {
+                Console.WriteLine("Status: " + Status());
+            }
         }
 
         private static GameObject Window()
