@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -56,5 +57,16 @@ namespace DynamicStorageMeatRack.Tests
             Transform root = Rack(number).transform.Find("DSMR_IronRackVisual/DSMR_HangingMeatVisuals");
             return root ? Enumerable.Range(0, root.childCount).Count(i => root.GetChild(i)) : 0;
         }
+
+        /// <summary>Runs code outside the command loop and returns what it printed (log lines too).</summary>
+        internal static string Capture(Action action)
+        {
+            int mark = Output.GetStringBuilder().Length;
+            action();
+            return Output.ToString().Substring(mark);
+        }
+
+        /// <summary>A config entry of the plug-in.</summary>
+        internal static ConfigEntryBase Entry(string section, string key) => Host.Plugin.Config[section, key];
     }
 }
