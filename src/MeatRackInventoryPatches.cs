@@ -93,6 +93,11 @@ namespace DynamicStorageMeatRack
             {
                 foreach (object argument in __args)
                 {
+                    // A drag inside the same rack brings nothing in, so it is always allowed.
+                    if (argument is InventoryGrid source && ReferenceEquals(InventoryGridInventoryField.GetValue(source), inventory))
+                    {
+                        return true;
+                    }
                     item = argument as ItemDrop.ItemData;
                     if (item != null)
                     {

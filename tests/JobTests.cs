@@ -128,7 +128,9 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Contains("[Center] Inventory full: rejected item dropped nearby.", World.Capture(() => rack.MoveItemToThis(chest, GameWorld.CreateItem("Stone", 2))));
             Assert.Equal(0, rack.CountItems("Stone"));
 
-            Assert.Contains("[Center] This rack has a stored prefab unavailable in the current catalogue.", World.Run($"add {RackWithUnlistedHoney()} RawMeat 1"));
+            int unlisted = RackWithUnlistedHoney();
+            Assert.Contains("[Center] This rack has a stored prefab unavailable in the current catalogue.", World.Run($"add {unlisted} RawMeat 1"));
+            Assert.Contains("Dropped: True", World.Run($"move {unlisted} 0 0 4 3"));
             try
             {
                 World.Run(Behaviour + "SingleMeat");

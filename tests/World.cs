@@ -55,7 +55,7 @@ namespace DynamicStorageMeatRack.Tests
         internal static int Hanging(int number)
         {
             Transform root = Rack(number).transform.Find("DSMR_IronRackVisual/DSMR_HangingMeatVisuals");
-            return root ? Enumerable.Range(0, root.childCount).Count(i => root.GetChild(i)) : 0;
+            return root ? Enumerable.Range(0, root.childCount).Count(i => root.GetChild(i).name.StartsWith("HangingMeat_")) : 0;
         }
 
         /// <summary>Runs code outside the command loop and returns what it printed (log lines too).</summary>

@@ -36,12 +36,8 @@ public class Player : Humanoid
     public void SetPlaceMode(PieceTable buildPieces)
     {
         m_buildPieces = buildPieces;
-        if (!buildPieces && m_placementGhost)
-        {
-            Destroy(m_placementGhost);
-            m_placementGhost = null;
-        }
         UpdateAvailablePiecesList();
+        SetupPlacementGhost();
     }
 
     public PieceTable GetBuildPieces()
