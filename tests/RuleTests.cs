@@ -12,6 +12,7 @@ namespace DynamicStorageMeatRack.Tests
     public class RuleTests
     {
         private const string Slots = "set Server Settings|Meat Rack Slots|";
+        private const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
 
         public RuleTests()
         {
@@ -134,7 +135,7 @@ namespace DynamicStorageMeatRack.Tests
             // The open-rack and owner deferrals of a capacity change are JobTests.Capacity_ResizesEveryRackSafely.
             int moves = World.PlaceRack(), stays = World.PlaceRack();
             int before = Plugin.StorageCapacity;
-            ItemDrop.ItemData raw = Add(moves, "RawMeat", 1, 4, 3);
+            ItemDrop.ItemData raw = Add(moves, "RawMeat", 1, 6, 0);
             Add(stays, "RawMeat", 1, 0, 0);
             GameWorld.SetOwner(World.Rack(moves), 4242L);
             GameWorld.SetOwner(World.Rack(stays), 4242L);
@@ -143,8 +144,9 @@ namespace DynamicStorageMeatRack.Tests
                 World.Run(Slots + "10");
                 Assert.Equal("5x2/5x2", Grid(stays));
                 Assert.Equal("5x4/5x4", Grid(moves));
-                Assert.Equal(new Vector2i(4, 3), raw.m_gridPos);
+                Assert.Equal(new Vector2i(6, 0), raw.m_gridPos);
                 Assert.Contains("Deferred relocation: waiting for authoritative owner", World.Get<MeatRackCapacity>(moves).DebugStatus);
+                Assert.Contains("STORAGE SAFETY WARNING\n1 stored stack(s) are currently inaccessible", World.Run("look " + moves));
             }
             finally
             {
@@ -265,6 +267,22 @@ namespace DynamicStorageMeatRack.Tests
             {
                 Assert.False(MeatRackVisualProfile.TryDeserialize(bad, out MeatRackVisualProfile none), bad == null ? "null" : bad.Length > 80 ? bad.Substring(0, 80) : bad);
                 Assert.Null(none);
+            }
+        }
+
+        [Fact]
+        public void HookAnchors_SpanTheMiddleOfTheRackBelowItsTop()
+        {
+            // BuildHookAnchors' own example: a rack 3 wide and 2 high with its top at 2.
+            int n = World.PlaceRack();
+            MeatRackVisual visual = World.Get<MeatRackVisual>(n);
+            typeof(MeatRackVisual).GetField("cachedEstimatedHookAnchors", Flags).SetValue(visual, null);
+            Vector3[] anchors = (Vector3[])typeof(MeatRackVisual).GetMethod("BuildHookAnchors", Flags)
+                .Invoke(visual, new object[] { new Bounds(new Vector3(0f, 1f, 0f), new Vector3(3f, 2f, 1f)) });
+            for (int i = 0; i < 5; i++)
+            {
+                Vector3 estimated = anchors[i] - World.Get<MeatRackAppearance>(n).GetHookAnchorOffset(i);
+                Assert.Equal((Math.Round(-1.11 + i * 0.555, 3), 1.68, 0f), (Math.Round(estimated.x, 3), Math.Round(estimated.y, 3), estimated.z));
             }
         }
 
