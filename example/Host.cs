@@ -237,12 +237,22 @@ namespace Example
             string label = LabelBeside(control);
             switch (control)
             {
-                case Button button: return "button \"" + string.Join(" / ", button.GetComponentsInChildren<Text>().Select(t => t.text)) + "\"";
+                case Button button: return "button \"" + string.Join(" / ", button.GetComponentsInChildren<Text>().Select(t => t.text)) + "\"" + (Lit(button) ? " [selected]" : "");
                 case Slider slider: return "slider " + label + slider.value.ToString("0.###", Inv) + " (" + slider.minValue.ToString(Inv) + ".." + slider.maxValue.ToString(Inv) + ")";
                 case Toggle toggle: return "toggle \"" + string.Join(" ", toggle.GetComponentsInChildren<Text>().Select(t => t.text)) + "\" " + (toggle.isOn ? "on" : "off");
                 case InputField field: return "field " + label + "\"" + field.text + "\"" + (field.placeholder is Text hint ? " (" + hint.text + ")" : "");
                 default: return control.GetType().Name;
             }
+        }
+
+        /// <summary>
+        /// What the eye sees: a tab shows its accent, a chosen button its bright background.
+        /// </summary>
+        private static bool Lit(Button button)
+        {
+            Transform accent = button.transform.Find("Accent");
+            Image image = button.GetComponent<Image>();
+            return accent ? accent.gameObject.activeSelf : image && image.color.r > 0.2f;
         }
 
         private static string LabelBeside(Selectable control)
