@@ -35,6 +35,14 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Contains("DynamicStorage Meat Rack 1.1.0 loaded.", log);
             Assert.DoesNotContain("hook failed", log);
             Assert.DoesNotContain("not found", log);
+            ILookup<string, string> sections = Host.Plugin.Config.Keys.ToLookup(k => k.Section, k => k.Key);
+            Assert.Equal((3, 5, 3, 2, 448), (sections["Server Settings"].Count(), sections["Rack Settings"].Count(),
+                sections["Advanced Debug"].Count(), sections["Advanced Debug - Hook Anchor Calibration"].Count(), Host.Plugin.Config.Count));
+            Assert.All(Enumerable.Range(1, 5), i => Assert.Equal(3, sections["Advanced Debug - Hook Anchor " + i].Count()));
+            string[] meats = sections.Select(g => g.Key).Where(k => k.StartsWith("Advanced Meat Visual - ")).ToArray();
+            Assert.Equal(30, meats.Length);
+            Assert.DoesNotContain(meats, k => k.EndsWith("Raw Anglerfish"));
+            Assert.All(meats, k => Assert.Equal(14, sections[k].Count()));
         }
 
         [Fact]
