@@ -145,7 +145,7 @@ namespace Example
                 case "click": case "toggle": case "slide": case "type": Work(cmd, a, line); break;
                 case "set":
                     string[] parts = line.Substring(4).Split('|');
-                    ConfigEntryBase entry = Plugin.Config[new ConfigDefinition(parts[0].Trim(), parts[1].Trim())];
+                    ConfigEntryBase entry = Plugin.Config[parts[0].Trim(), parts[1].Trim()];
                     entry.SetSerializedValue(parts[2].Trim());
                     Console.WriteLine(parts[0].Trim() + " | " + parts[1].Trim() + " = " + entry.GetSerializedValue());
                     break;

@@ -27,21 +27,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags
+        public BepInDependency(string DependencyGUID)
         {
-            HardDependency = 1,
-            SoftDependency = 2
         }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -52,7 +40,7 @@ namespace BepInEx
                 ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no BepInPlugin attribute.");
             Metadata = metadata;
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(metadata.GUID + ".cfg", false);
+            Config = new ConfigFile();
         }
 
         public BepInPlugin Metadata { get; }
@@ -108,21 +96,12 @@ namespace BepInEx.Bootstrap
 
         public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
         {
-            List<(Type Type, BepInPlugin Meta)> found = assembly.GetTypes()
-                .Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract)
-                .Select(t => (t, t.GetCustomAttribute<BepInPlugin>()))
-                .Where(p => p.Item2 != null)
-                .ToList();
-            HashSet<string> available = new HashSet<string>(found.Select(p => p.Meta.GUID)) { Jotunn.Main.ModGuid };
             List<BaseUnityPlugin> loaded = new List<BaseUnityPlugin>();
-            foreach ((Type type, BepInPlugin meta) in found)
+            foreach (Type type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
             {
-                string missing = type.GetCustomAttributes<BepInDependency>()
-                    .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !available.Contains(d.DependencyGUID))
-                    .Select(d => d.DependencyGUID).FirstOrDefault();
-                if (missing != null)
+                BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+                if (meta == null)
                 {
-                    Log.LogError("Could not load [" + meta.Name + " " + meta.Version + "] because it has a missing dependency: " + missing);
                     continue;
                 }
 

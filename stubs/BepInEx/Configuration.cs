@@ -236,30 +236,9 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
-        {
-            ConfigFilePath = configPath;
-        }
-
-        public string ConfigFilePath { get; }
         public int Count => entries.Count;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase found);
-            entry = found as ConfigEntry<T>;
-            return entry != null;
-        }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            return Bind(section, key, defaultValue, new ConfigDescription(description));
-        }
 
         // Binding the same section and key again returns the entry already bound.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)

@@ -58,7 +58,6 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = "";
         public int m_maxStackSize = 1;
-        public float m_weight = 1f;
     }
 
     private void Awake()
@@ -107,7 +106,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }

@@ -67,11 +67,6 @@ public class ZNet
         return m_peers.FirstOrDefault(p => p.m_uid == uid);
     }
 
-    public List<ZNetPeer> GetPeers()
-    {
-        return m_peers;
-    }
-
     public bool IsAdmin(string hostName)
     {
         return !string.IsNullOrEmpty(hostName) && m_adminList.Contains(hostName);
@@ -171,11 +166,6 @@ public class ZDO
         m_owner = owner;
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     public void SetOwner(long uid)
     {
         m_owner = uid;
@@ -190,13 +180,10 @@ public class ZDO
     public void Set(string name, int value) { m_values[name] = value; }
     public void Set(string name, long value) { m_values[name] = value; }
     public void Set(string name, string value) { m_values[name] = value ?? ""; }
-    public void Set(string name, bool value) { m_values[name] = value ? 1 : 0; }
 
     public float GetFloat(string name, float defaultValue = 0f) { return Get(name, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return Get(name, defaultValue); }
-    public long GetLong(string name, long defaultValue = 0L) { return Get(name, defaultValue); }
     public string GetString(string name, string defaultValue = "") { return Get(name, defaultValue); }
-    public bool GetBool(string name, bool defaultValue = false) { return Get(name, defaultValue ? 1 : 0) != 0; }
 
     // Host: every stored value, sorted by key.
     public IEnumerable<KeyValuePair<string, object>> GetValues()

@@ -34,23 +34,15 @@ public class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 
-    private long m_creator;
-
     // Called on a new placement; the creator is kept in the ZDO when this peer owns it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid)
     {
-        m_creator = uid;
         ZNetView view = GetComponent<ZNetView>();
         if (view && view.IsOwner())
         {
             view.GetZDO().Set("creator", uid);
         }
-    }
-
-    public long GetCreator()
-    {
-        return m_creator;
     }
 }
 
@@ -62,7 +54,6 @@ public class CraftingStation : MonoBehaviour
 public class WearNTear : MonoBehaviour
 {
     public bool m_autoCreateFragments = true;
-    public float m_health = 100f;
 }
 
 public class PieceTable : MonoBehaviour
@@ -168,11 +159,6 @@ public class PieceTable : MonoBehaviour
     public void SetCategory(Piece.PieceCategory category)
     {
         m_selectedCategory = category;
-    }
-
-    public Piece.PieceCategory GetSelectedCategory()
-    {
-        return m_selectedCategory;
     }
 
     // Host: the pieces the last UpdateAvailable listed under a category (build menu order).

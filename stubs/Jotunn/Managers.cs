@@ -109,7 +109,7 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public Piece.PieceCategory AddPieceCategory(string name)
+        private Piece.PieceCategory AddPieceCategory(string name)
         {
             if (Enum.GetNames(typeof(Piece.PieceCategory)).Contains(name))
             {
@@ -124,23 +124,6 @@ namespace Jotunn.Managers
             }
 
             return category;
-        }
-
-        // Stand-in only: every category the pieces can be under, vanilla and added, with its name.
-        public Dictionary<Piece.PieceCategory, string> GetPieceCategoriesMap()
-        {
-            Dictionary<Piece.PieceCategory, string> map = new Dictionary<Piece.PieceCategory, string>();
-            foreach (Piece.PieceCategory category in Enum.GetValues(typeof(Piece.PieceCategory)))
-            {
-                map[category] = category.ToString();
-            }
-
-            foreach (KeyValuePair<string, Piece.PieceCategory> custom in customCategories)
-            {
-                map[custom.Value] = custom.Key;
-            }
-
-            return map;
         }
 
         internal void RegisterPending()

@@ -218,9 +218,6 @@ public class Transform : Component, IEnumerable
     public Vector3 up => rotation * Vector3.up;
     public Vector3 right => rotation * Vector3.right;
 
-    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-
     public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
@@ -356,7 +353,6 @@ public class MonoBehaviour : Behaviour
     internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
     public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) => routine?.Stop();
     public void StopAllCoroutines()
     {
         foreach (Coroutine c in coroutines.ToArray()) c.Stop();

@@ -67,7 +67,6 @@ public struct Vector3
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
         new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
@@ -81,7 +80,6 @@ public struct Vector4
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
     public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ", " + Mathf.F(z) + ", " + Mathf.F(w) + ")";
 }
 
@@ -195,14 +193,7 @@ public struct Matrix4x4
     public float this[int row, int column] { get { return n[column, row]; } set { n[column, row] = value; } }
     public Vector4 GetColumn(int i) => new Vector4(n[i, 0], n[i, 1], n[i, 2], n[i, 3]);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4(b.n * a.n);
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => N(System.Numerics.Vector4.Transform(new System.Numerics.Vector4(v.x, v.y, v.z, v.w), m.n));
     public Vector3 MultiplyPoint3x4(Vector3 p) => N(System.Numerics.Vector3.Transform(N(p), n));
-    public Vector3 MultiplyVector(Vector3 v) => N(System.Numerics.Vector3.TransformNormal(N(v), n));
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-        return r.w != 0f ? (Vector3)r * (1f / r.w) : (Vector3)r;
-    }
     public static Matrix4x4 Translate(Vector3 t) => new Matrix4x4(System.Numerics.Matrix4x4.CreateTranslation(N(t)));
     public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4(System.Numerics.Matrix4x4.CreateScale(N(s)));
     public static Matrix4x4 Rotate(Quaternion q) =>
@@ -227,7 +218,6 @@ public struct Matrix4x4
     }
     private static System.Numerics.Vector3 N(Vector3 v) => new System.Numerics.Vector3(v.x, v.y, v.z);
     private static Vector3 N(System.Numerics.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
-    private static Vector4 N(System.Numerics.Vector4 v) => new Vector4(v.X, v.Y, v.Z, v.W);
 }
 
 public struct Bounds
@@ -261,12 +251,10 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
     public static bool operator ==(Color x, Color y) => x.Equals(y);
     public static bool operator !=(Color x, Color y) => !(x == y);
-    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
     public override bool Equals(object o) => o is Color v && r == v.r && g == v.g && b == v.b && a == v.a;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() =>
@@ -278,7 +266,6 @@ public static class Mathf
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public static readonly float Epsilon = float.Epsilon;
 
     internal static string F(float v, string format = "F2") => (v == 0f ? 0f : v).ToString(format, CultureInfo.InvariantCulture);
 
@@ -296,13 +283,10 @@ public static class Mathf
     public static float Abs(float v) => Math.Abs(v);
     public static int Abs(int v) => Math.Abs(v);
     public static int RoundToInt(float v) => (int)Math.Round(v);
-    public static int FloorToInt(float v) => (int)Math.Floor(v);
     public static int CeilToInt(float v) => (int)Math.Ceiling(v);
     public static float Sqrt(float v) => (float)Math.Sqrt(v);
     public static float Sin(float v) => (float)Math.Sin(v);
     public static float Cos(float v) => (float)Math.Cos(v);
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static bool Approximately(float a, float b) =>
-        Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 }

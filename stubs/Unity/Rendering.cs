@@ -129,7 +129,6 @@ public class Material : Object
     public void SetColor(string name, Color value) => properties[name] = value;
     public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : name == "_Color" ? Color.white : Color.clear;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
     internal override Object CloneAsset() => new Material(this);
 }

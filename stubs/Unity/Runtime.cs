@@ -375,7 +375,6 @@ public static class Input
     internal static HashSet<KeyCode> pending = new HashSet<KeyCode>();
     internal static HashSet<KeyCode> down = new HashSet<KeyCode>();
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-    public static bool GetKey(KeyCode key) => down.Contains(key);
 }
 
 public enum CursorLockMode

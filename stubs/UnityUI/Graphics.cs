@@ -53,8 +53,6 @@ namespace UnityEngine.UI
             get { return m_RaycastTarget; }
             set { m_RaycastTarget = value; }
         }
-
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class Image : Graphic
