@@ -78,7 +78,7 @@ namespace Example
             {
                 Execute(a[0].ToLowerInvariant(), a, line.Trim());
             }
-            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
+            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException || ex is KeyNotFoundException)
             {
                 Console.WriteLine("? " + ex.Message + " (type help)");
                 return;
@@ -126,12 +126,12 @@ namespace Example
                     break;
                 case "drag":
                     Inventory target = Rack(a[1]);
-                    Console.WriteLine("Dropped: " + GameWorld.GridFor(target).DropItem(GameWorld.GridFor(playerInv), Find(playerInv, a[2]), I(a[3]), new Vector2i(I(a[4]), I(a[5]))));
+                    Console.WriteLine("Dropped: " + GameWorld.GridFor(target).DropItem(playerInv, Find(playerInv, a[2]), I(a[3]), new Vector2i(I(a[4]), I(a[5]))));
                     break;
                 case "move":
                     Inventory inside = Rack(a[1]);
                     ItemDrop.ItemData stack = inside.GetItemAt(I(a[2]), I(a[3])) ?? throw new ArgumentException("No stack there");
-                    Console.WriteLine("Dropped: " + GameWorld.GridFor(inside).DropItem(GameWorld.GridFor(inside), stack, stack.m_stack, new Vector2i(I(a[4]), I(a[5]))));
+                    Console.WriteLine("Dropped: " + GameWorld.GridFor(inside).DropItem(inside, stack, stack.m_stack, new Vector2i(I(a[4]), I(a[5]))));
                     break;
                 case "take":
                     Inventory from = Rack(a[1]);

@@ -94,7 +94,7 @@ namespace DynamicStorageMeatRack
                 foreach (object argument in __args)
                 {
                     // A drag inside the same rack brings nothing in, so it is always allowed.
-                    if (argument is InventoryGrid source && ReferenceEquals(InventoryGridInventoryField.GetValue(source), inventory))
+                    if (ReferenceEquals(argument, inventory))
                     {
                         return true;
                     }

@@ -7,7 +7,8 @@ namespace DynamicStorageMeatRack
 {
     internal static class MeatRackPlacementPatches
     {
-        private static FieldInfo placementGhostField;
+        private static readonly FieldInfo PlacementGhostField =
+            AccessTools.Field(typeof(Player), "m_placementGhost");
 
         /// <summary>
         /// Each hook is looked up and patched on its own; a missing game member is logged and
@@ -21,8 +22,7 @@ namespace DynamicStorageMeatRack
             }
 
             MethodInfo setupGhost = AccessTools.Method(typeof(Player), "SetupPlacementGhost", Type.EmptyTypes);
-            placementGhostField = AccessTools.Field(typeof(Player), "m_placementGhost");
-            if (setupGhost != null && placementGhostField != null)
+            if (setupGhost != null && PlacementGhostField != null)
             {
                 harmony.Patch(setupGhost, postfix: new HarmonyMethod(AccessTools.Method(
                     typeof(MeatRackPlacementPatches), nameof(SetupPlacementGhostPostfix))));
@@ -50,7 +50,7 @@ namespace DynamicStorageMeatRack
         private static void SetupPlacementGhostPostfix(Player __instance)
         {
             DynamicStorageMeatRackPlugin plugin = DynamicStorageMeatRackPlugin.Current;
-            GameObject ghost = __instance ? placementGhostField.GetValue(__instance) as GameObject : null;
+            GameObject ghost = __instance ? PlacementGhostField.GetValue(__instance) as GameObject : null;
             MeatRackAppearance appearance = ghost ? ghost.GetComponent<MeatRackAppearance>() : null;
             if (plugin == null || !appearance)
             {

@@ -119,11 +119,11 @@ namespace DynamicStorageMeatRack
         {
             GameObject root = Empty("CleanSlider", parent, position, width, 24);
             Block("Background", root.transform, Vector2.zero, width, 6, TabColor);
-            RectTransform fill = Block("Fill", root.transform, Vector2.zero, 0, 6, AccentColor)
+            // The slider stretches its fill and handle over its 24 height: -18 and -2 leave 6 and 22.
+            RectTransform fill = Block("Fill", root.transform, Vector2.zero, 0, -18, AccentColor)
                 .GetComponent<RectTransform>();
-            fill.anchorMin = new Vector2(0, .5f);
             fill.GetComponent<Image>().raycastTarget = false;
-            GameObject handle = Block("Handle", root.transform, Vector2.zero, 14, 22, CaptionColor);
+            GameObject handle = Block("Handle", root.transform, Vector2.zero, 14, -2, CaptionColor);
             Slider slider = root.AddComponent<Slider>();
             slider.targetGraphic = handle.GetComponent<Image>();
             slider.fillRect = fill;

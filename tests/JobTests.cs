@@ -54,7 +54,7 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Contains("Registered Meat Rack 1.1.0: functionalRoot='piece_chest_barrel', visualSource='piece_cookingstation_iron', preservedContainerColliders=1, "
                 + "sourceRackColliders=4, reconstructedRackBlockingColliders=3, skippedRackTriggers=1, hiddenContainerRenderers=1, rackMeshRenderers=4, "
                 + "rackSkinnedRenderers=1, capacity=20 (5x4), enabledMeats=46", log);
-            Assert.Contains("[Dynamic Storage]\n  Dynamic Meat Rack (DSMR_MeatRack): Wood 10, LeatherScraps 2, Flint 2 at piece_workbench",
+            Assert.Contains("[$jotunn_cat_dynamic_storage]\n  Dynamic Meat Rack (DSMR_MeatRack): Wood 10, LeatherScraps 2, Flint 2 at piece_workbench",
                 World.Run("learn RawMeat", "hammer"));
         }
 
@@ -72,7 +72,7 @@ namespace DynamicStorageMeatRack.Tests
                 Assert.DoesNotContain("Dynamic Meat Rack", materials);
                 Assert.Contains("[Center] New build piece: Dynamic Meat Rack", first);
                 Assert.DoesNotContain("New build piece", later);
-                Assert.Contains("[Dynamic Storage]\n  Dynamic Meat Rack (DSMR_MeatRack)", later);
+                Assert.Contains("[$jotunn_cat_dynamic_storage]\n  Dynamic Meat Rack (DSMR_MeatRack)", later);
                 Assert.Contains("Ghost DSMR_MeatRack: position", later);
             }
             finally

@@ -88,7 +88,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 
-    // A value outside the list is left as it is by Clamp and refused by ConfigEntry, which keeps its old value.
+    // A value outside the list is turned into the list's first value.
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
@@ -103,7 +103,7 @@ namespace BepInEx.Configuration
 
         public virtual T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => value;
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T typed && AcceptableValues.Any(v => v.Equals(typed));
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
@@ -201,22 +201,14 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        // A range clamps the new value; a list refuses an unlisted one and the old value stays.
+        // A range clamps the new value; a list turns an unlisted one into its first value.
         public T Value
         {
             get => typedValue;
             set
             {
-                T accepted = value;
                 AcceptableValueBase acceptable = Description.AcceptableValues;
-                if (acceptable != null)
-                {
-                    accepted = (T)acceptable.Clamp(accepted);
-                    if (!acceptable.IsValid(accepted))
-                    {
-                        return;
-                    }
-                }
+                T accepted = acceptable == null ? value : (T)acceptable.Clamp(value);
 
                 if (EqualityComparer<T>.Default.Equals(typedValue, accepted))
                 {

@@ -287,24 +287,6 @@ public class Inventory
         m_onChanged?.Invoke();
     }
 
-    // Used by InventoryGrid to swap two whole stacks between (or within) inventories.
-    internal static void Swap(Inventory from, ItemDrop.ItemData item, Inventory to, ItemDrop.ItemData at)
-    {
-        Vector2i itemPos = item.m_gridPos;
-        Vector2i atPos = at.m_gridPos;
-        from.m_inventory.Remove(item);
-        to.m_inventory.Remove(at);
-        item.m_gridPos = atPos;
-        at.m_gridPos = itemPos;
-        to.m_inventory.Add(item);
-        from.m_inventory.Add(at);
-        from.Changed();
-        if (!ReferenceEquals(from, to))
-        {
-            to.Changed();
-        }
-    }
-
     internal static string KindOf(ItemDrop.ItemData item)
     {
         return item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
@@ -408,40 +390,28 @@ public class InventoryGrid : MonoBehaviour
 {
     private Inventory m_inventory;
 
-    public Inventory GetInventory()
-    {
-        return m_inventory;
-    }
-
     internal void SetInventory(Inventory inventory)
     {
         m_inventory = inventory;
     }
 
-    // Drag and drop: a different kind in the target cell is swapped (whole stacks only); an empty
-    // cell or a stack of the same kind takes the amount, as far as it has room.
+    // Drag and drop, as in the game: the item on its own cell stays; a whole stack dropped on another
+    // kind (other name, other quality, or an unstackable item) swaps the two; anything else moves.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool DropItem(InventoryGrid fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
-        if (fromInventory == null || fromInventory.m_inventory == null || m_inventory == null || item == null)
-        {
-            return false;
-        }
-        Inventory from = fromInventory.m_inventory;
-        ItemDrop.ItemData at = m_inventory.GetItemAt(pos.x, pos.y);
-        if (ReferenceEquals(at, item))
+        ItemDrop.ItemData itemAt = m_inventory.GetItemAt(pos.x, pos.y);
+        if (ReferenceEquals(itemAt, item))
         {
             return true;
         }
-        if (at != null && (Inventory.KindOf(at) != Inventory.KindOf(item) || at.m_quality != item.m_quality || at.m_stack >= at.m_shared.m_maxStackSize))
+        if (itemAt != null && amount == item.m_stack && (itemAt.m_shared.m_name != item.m_shared.m_name || itemAt.m_quality != item.m_quality || itemAt.m_shared.m_maxStackSize == 1))
         {
-            if (amount != item.m_stack)
-            {
-                return false;
-            }
-            Inventory.Swap(from, item, m_inventory, at);
+            fromInventory.RemoveItem(item);
+            fromInventory.MoveItemToThis(m_inventory, itemAt, itemAt.m_stack, item.m_gridPos.x, item.m_gridPos.y);
+            m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
             return true;
         }
-        return m_inventory.MoveItemToThis(from, item, amount, pos.x, pos.y);
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
     }
 }

@@ -205,6 +205,7 @@ public class Container : MonoBehaviour
             return false;
         }
         m_inUse = true;
+        InventoryGui.Visible = true;
         return true;
     }
 
@@ -214,10 +215,11 @@ public class Container : MonoBehaviour
         return m_inUse;
     }
 
-    // Host: the player closes the container window.
+    // Host: the player closes the container window, and the inventory screen with it.
     public void Close()
     {
         m_inUse = false;
+        InventoryGui.Visible = false;
     }
 
     public bool IsOpen()

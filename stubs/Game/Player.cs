@@ -37,7 +37,6 @@ public class Player : Humanoid
     {
         m_buildPieces = buildPieces;
         UpdateAvailablePiecesList();
-        SetupPlacementGhost();
     }
 
     public PieceTable GetBuildPieces()
@@ -69,6 +68,7 @@ public class Player : Humanoid
         {
             m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, false);
         }
+        SetupPlacementGhost();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -172,7 +172,8 @@ public class MessageHud
     }
 }
 
-// The screens below are never shown here; the host may set Visible to play one being open.
+// The inventory screen is shown while a container is open (Container.Interact/Close); the others
+// are never shown here.
 public class InventoryGui
 {
     public static bool Visible;
@@ -185,30 +186,24 @@ public class InventoryGui
 
 public class Menu
 {
-    public static bool Visible;
-
     public static bool IsVisible()
     {
-        return Visible;
+        return false;
     }
 }
 
 public class TextInput
 {
-    public static bool Visible;
-
     public static bool IsVisible()
     {
-        return Visible;
+        return false;
     }
 }
 
 public class Console
 {
-    public static bool Visible;
-
     public static bool IsVisible()
     {
-        return Visible;
+        return false;
     }
 }

@@ -171,11 +171,6 @@ namespace Jotunn.Managers
             if (!string.IsNullOrEmpty(customPiece.Category))
             {
                 piece.m_category = AddPieceCategory(customPiece.Category);
-                if (!table.m_categories.Contains(piece.m_category))
-                {
-                    table.m_categories.Add(piece.m_category);
-                    table.m_categoryLabels.Add(customPiece.Category);
-                }
             }
 
             if (!string.IsNullOrEmpty(config.CraftingStation))

@@ -118,16 +118,20 @@ namespace UnityEngine.UI
             if (sendCallback) m_OnValueChanged.Invoke(clamped);
         }
 
-        // Left to right: the fill ends and the handle sits at the normalized value.
+        // Left to right, as Unity does: the fill spans (0, 0) to (value, 1) and the handle
+        // (value, 0) to (value, 1), so both take the slider's height plus their sizeDelta.y.
         private void UpdateVisuals()
         {
             float t = normalizedValue;
             if (m_FillRect != null)
-                m_FillRect.anchorMax = new Vector2(t, m_FillRect.anchorMax.y);
+            {
+                m_FillRect.anchorMin = Vector2.zero;
+                m_FillRect.anchorMax = new Vector2(t, 1f);
+            }
             if (m_HandleRect != null)
             {
-                m_HandleRect.anchorMin = new Vector2(t, m_HandleRect.anchorMin.y);
-                m_HandleRect.anchorMax = new Vector2(t, m_HandleRect.anchorMax.y);
+                m_HandleRect.anchorMin = new Vector2(t, 0f);
+                m_HandleRect.anchorMax = new Vector2(t, 1f);
             }
         }
 
