@@ -54,6 +54,10 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Contains("Registered Meat Rack 1.1.0: functionalRoot='piece_chest_barrel', visualSource='piece_cookingstation_iron', preservedContainerColliders=1, "
                 + "sourceRackColliders=4, reconstructedRackBlockingColliders=3, skippedRackTriggers=1, hiddenContainerRenderers=1, rackMeshRenderers=4, "
                 + "rackSkinnedRenderers=1, capacity=20 (5x4), enabledMeats=46", log);
+            // The station's model stands off-centre and below ground: rebuilt, its legs stand on the ground either side of the middle.
+            Transform visual = PrefabManager.Instance.GetPrefab("DSMR_MeatRack").transform.Find("DSMR_IronRackVisual");
+            Assert.Equal("(-0.90, 0.60, 0.00) (0.90, 0.60, 0.00)",
+                string.Join(" ", visual.GetComponentsInChildren<RackVisualPart>(true).Take(2).Select(p => p.transform.localPosition)));
             Assert.Contains("[$jotunn_cat_dynamic_storage]\n  Dynamic Meat Rack (DSMR_MeatRack): Wood 10, LeatherScraps 2, Flint 2 at piece_workbench",
                 World.Run("learn RawMeat", "hammer"));
         }
@@ -190,10 +194,19 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Equal(1, Hung(single, "add {0} RawMeat 20"));
             Assert.Equal(3, Hung(single, "add {0} RawMeat 80"));
             Assert.Equal(5, Hung(single, "add {0} RawMeat 100"));
+            // Without "Scale meat" the meat keeps its size when the rack doubles.
+            float size = Pose(single).localScale.x;
+            World.Get<MeatRackAppearance>(single).TryApplyEditorState(new MeatRackEditorState
+                { RackScale = 2f, ScaleMeatWithRack = false, Behaviour = MeatRackBehaviour.Auto, LooksFullAt = LooksFullAtMode.OccupiedSlots50Percent }, out _);
+            World.Run("frames 1");
+            Assert.Equal(size, Pose(single).localScale.x * World.Rack(single).transform.localScale.x, 3);
 
             Assert.Equal(3, Hung(mixed, "add {0} RawMeat 5", "add {0} DeerMeat 4", "add {0} NeckTail 1"));
+            string[] three = Variation(mixed);
             Assert.Equal(3, Hung(mixed, "add {0} NeckTail 10"));
             Assert.Equal(5, Hung(mixed, "add {0} WolfMeat 3", "add {0} LoxMeat 2", "add {0} BjornMeat 1"));
+            // Rebuilt for five types, the first three hang as before: the variation is the rack's own.
+            Assert.Equal(three, Variation(mixed).Take(3));
             ZDO zdo = World.Zdo(mixed);
             Assert.Equal(new[] { "RawMeat", "DeerMeat", "NeckTail", "WolfMeat", "LoxMeat" },
                 Enumerable.Range(1, 5).Select(i => zdo.GetString("DSMR.Mixed.Hook" + i)));
@@ -237,6 +250,7 @@ namespace DynamicStorageMeatRack.Tests
             World.Run($"add {n} RawMeat 5", $"add {n} DeerMeat 5");
             try
             {
+                Assert.Contains("No editor window is open", World.Run($"open {n}", $"look {n}", "key P", "ui", $"close {n}"));
                 string ui = World.Run($"look {n}", "key P", "ui");
                 Assert.True(Cursor.visible && Cursor.lockState == CursorLockMode.None && GUIManager.InputBlocked);
                 Assert.All(new[] { "Window: Appearance Editor", "25% slots", "toggle \"Scale meat\" on", "toggle \"Show all types\" off", "button \"Deer Meat\"" },
@@ -381,6 +395,9 @@ namespace DynamicStorageMeatRack.Tests
             World.Run(commands.Select(c => string.Format(c, n)).ToArray());
             return World.Hanging(n);
         }
+
+        private static string[] Variation(int n) => World.Rack(n).GetComponentsInChildren<Transform>().Where(t => t.name == "VariationPivot")
+            .Select(t => t.localPosition + " " + t.localRotation.eulerAngles + " " + t.localScale).ToArray();
 
         private static Transform Pose(int n) => World.Rack(n).transform.Find(Meat0 + "/VariationPivot/CalibratedBasePose");
 

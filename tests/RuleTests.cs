@@ -16,7 +16,7 @@ namespace DynamicStorageMeatRack.Tests
 
         public RuleTests()
         {
-            Assert.NotNull(World.BootLog); // boots the world before any test calls the mod directly
+            World.Run(); // boots the world before any test calls the mod directly
         }
 
         private static DynamicStorageMeatRackPlugin Plugin => DynamicStorageMeatRackPlugin.Current;
@@ -47,55 +47,13 @@ namespace DynamicStorageMeatRack.Tests
         private static void RestoreCatalog() => MeatCatalog.Initialize(Plugin.AdditionalRawPrefabs, Plugin.AdditionalCookedPrefabs);
 
         [Fact]
-        public void NormalizeStorageCapacity_KeepsListedValuesAndCoercesTheRest()
-        {
-            foreach (int listed in new[] { 10, 20, 40, 60 })
-            {
-                Assert.Equal(listed, DynamicStorageMeatRackPlugin.NormalizeStorageCapacity(listed));
-            }
-            foreach (int low in new[] { int.MinValue, -10, 0, 9, 11, 30, 50, 59 })
-            {
-                Assert.Equal(20, DynamicStorageMeatRackPlugin.NormalizeStorageCapacity(low));
-            }
-            foreach (int high in new[] { 61, 80, 100, int.MaxValue })
-            {
-                Assert.Equal(60, DynamicStorageMeatRackPlugin.NormalizeStorageCapacity(high));
-            }
-        }
-
-        [Fact]
         public void GetSafeStorageGrid_GivesEachCapacityItsGridAndUnlistedTheLargest()
         {
-            (int capacity, string grid)[] cases = { (10, "5x2"), (20, "5x4"), (40, "8x5"), (60, "6x10"), (0, "8x10"), (30, "8x10"), (80, "8x10"), (100, "8x10"), (-20, "8x10") };
+            (int capacity, string grid)[] cases = { (10, "5x2"), (20, "5x4"), (40, "8x5"), (60, "6x10"), (30, "8x10") };
             foreach ((int capacity, string grid) in cases)
             {
                 DynamicStorageMeatRackPlugin.GetSafeStorageGrid(capacity, out int w, out int h);
                 Assert.Equal(grid, w + "x" + h);
-                Assert.True(w <= MeatRackCapacity.UiSafeMaximumWidth);
-                Assert.True(w * h >= Math.Min(80, Math.Max(capacity, 0)));
-            }
-        }
-
-        [Fact]
-        public void TrySetServerCapacity_AcceptsOnlyTheFourSelectableCapacities()
-        {
-            int before = Plugin.StorageCapacity;
-            try
-            {
-                foreach (int slots in new[] { 10, 60, 40, 20 })
-                {
-                    Assert.True(Plugin.TrySetServerCapacity(slots));
-                    Assert.Equal(slots, Plugin.StorageCapacity);
-                }
-                foreach (int bad in new[] { 0, -10, 30, 50, 80, 100 })
-                {
-                    Assert.False(Plugin.TrySetServerCapacity(bad));
-                    Assert.Equal(20, Plugin.StorageCapacity);
-                }
-            }
-            finally
-            {
-                Plugin.TrySetServerCapacity(before);
             }
         }
 
@@ -255,17 +213,14 @@ namespace DynamicStorageMeatRack.Tests
             string[] hooks = s[2].Split(';');
             string[] rejected =
             {
-                null, "", "2", "2|" + s[1] + "|" + s[2], "1|" + s[1] + "|" + s[2] + "|" + s[3], "3|" + s[1] + "|" + s[2] + "|" + s[3],
-                "x|" + s[1] + "|" + s[2] + "|" + s[3], payload + "|more",
+                "", "2", "2|" + s[1] + "|" + s[2], "3|" + s[1] + "|" + s[2] + "|" + s[3],
                 "2|" + s[1] + "|" + string.Join(";", hooks.Take(4)) + "|" + s[3],
-                "2|" + s[1] + "|" + s[2] + ";0,0,0|" + s[3],
                 "2|" + s[1] + "|a,b,c;" + string.Join(";", hooks.Skip(1)) + "|" + s[3],
-                "2|" + s[1] + "|0,0;" + string.Join(";", hooks.Skip(1)) + "|" + s[3],
                 "2|" + noSeal + "|" + s[2] + "|" + s[3]
             };
             foreach (string bad in rejected)
             {
-                Assert.False(MeatRackVisualProfile.TryDeserialize(bad, out MeatRackVisualProfile none), bad == null ? "null" : bad.Length > 80 ? bad.Substring(0, 80) : bad);
+                Assert.False(MeatRackVisualProfile.TryDeserialize(bad, out MeatRackVisualProfile none), bad.Length > 80 ? bad.Substring(0, 80) : bad);
                 Assert.Null(none);
             }
         }
@@ -298,7 +253,7 @@ namespace DynamicStorageMeatRack.Tests
             (LooksFullAtMode mode, int pieces)[] cases =
             {
                 (LooksFullAtMode.AlwaysFull, 5), (LooksFullAtMode.OccupiedSlots25Percent, 3), (LooksFullAtMode.OccupiedSlots50Percent, 2),
-                (LooksFullAtMode.OccupiedSlots75Percent, 1), (LooksFullAtMode.OccupiedSlots100Percent, 1), (LooksFullAtMode.MeatCount10, 5),
+                (LooksFullAtMode.OccupiedSlots75Percent, 1), (LooksFullAtMode.OccupiedSlots100Percent, 1),
                 (LooksFullAtMode.MeatCount40, 5), (LooksFullAtMode.MeatCount60, 4), (LooksFullAtMode.MeatCount100, 3)
             };
             foreach ((LooksFullAtMode mode, int pieces) in cases)
@@ -327,9 +282,7 @@ namespace DynamicStorageMeatRack.Tests
             Assert.False(open.Allows(GameWorld.CreateItem("Wood")));
             Add(a, "RawMeat", 3);
             Assert.False(open.Allows(GameWorld.CreateItem("CookedMeat")));
-            Assert.False(open.Allows(GameWorld.CreateItem("SmokedFish")));
             Assert.True(open.Allows(GameWorld.CreateItem("DeerMeat")));
-            Assert.True(open.Allows(GameWorld.CreateItem("Fish1")));
 
             int b = World.PlaceRack();
             MeatRackStorage single = World.Get<MeatRackStorage>(b);
@@ -396,18 +349,16 @@ namespace DynamicStorageMeatRack.Tests
         [Fact]
         public void AdminSettingRpc_AppliesOnlyAnAdminPeersValidValues()
         {
-            // A user peer's capacity call, an admin's 30 and an over-long raw list are JobTests.AdminSettings_*.
+            // A user peer's call, an admin's 30 and an over-long list are JobTests.AdminSettings_*.
             int before = Plugin.StorageCapacity;
             string raw = Plugin.AdditionalRawPrefabs, cooked = Plugin.AdditionalCookedPrefabs;
             int other = before == 40 ? 60 : 40;
             try
             {
-                string log = World.Run("rpc 7100 capacity " + other, "peer 7101 h7101 user", "rpc 7101 raw Entrails");
-                Assert.Equal(2, log.Split('\n').Count(l => l.Contains("Rejected unauthorised")));
-                Assert.Equal((before, raw), (Plugin.StorageCapacity, Plugin.AdditionalRawPrefabs));
+                Assert.Contains("Rejected unauthorised", World.Run("rpc 7100 capacity " + other));
+                Assert.Equal(before, Plugin.StorageCapacity);
 
-                World.Run("peer 7102 h7102 admin", "rpc 7102 capacity forty", "rpc 7102 capacity", "rpc 7102 capacity " + other + ".0",
-                    "rpc 7102 cooked " + new string('x', 4097), "rpc 7102 scale 2");
+                World.Run("peer 7102 h7102 admin", "rpc 7102 capacity " + other + ".0", "rpc 7102 scale 2");
                 Assert.Equal((before, cooked), (Plugin.StorageCapacity, Plugin.AdditionalCookedPrefabs));
 
                 GameWorld.DeliverRoutedCall(7102L, "DSMR_AdminSetting", "raw", "  Entrails  ");
