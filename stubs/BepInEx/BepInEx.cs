@@ -38,12 +38,10 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no BepInPlugin attribute.");
-            Metadata = metadata;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile();
         }
 
-        public BepInPlugin Metadata { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -78,10 +76,8 @@ namespace BepInEx.Logging
             System.Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

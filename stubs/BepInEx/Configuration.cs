@@ -35,14 +35,10 @@ namespace BepInEx.Configuration
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -54,8 +50,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -83,9 +77,6 @@ namespace BepInEx.Configuration
 
             return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
         }
-
-        public override bool IsValid(object value) => value is T && MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 
     // A value outside the list is turned into the list's first value.
@@ -103,9 +94,7 @@ namespace BepInEx.Configuration
 
         public virtual T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T typed && AcceptableValues.Any(v => v.Equals(typed));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
+        public override object Clamp(object value) => value is T typed && AcceptableValues.Any(v => v.Equals(typed)) ? value : AcceptableValues[0];
     }
 
     public abstract class ConfigEntryBase
@@ -114,18 +103,14 @@ namespace BepInEx.Configuration
 
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? ConfigDescription.Empty;
         }
 
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
 
         // A string given for a non-string setting is parsed as the config file would be.
         public object BoxedValue
@@ -193,10 +178,6 @@ namespace BepInEx.Configuration
         {
             AcceptableValueBase acceptable = Description.AcceptableValues;
             typedValue = acceptable == null ? defaultValue : (T)acceptable.Clamp(defaultValue);
-            if (acceptable != null && !acceptable.IsValid(typedValue))
-            {
-                throw new ArgumentException("Default value of " + definition + " is not one of its acceptable values.");
-            }
         }
 
         public event EventHandler SettingChanged;

@@ -80,7 +80,7 @@ public static class GameWorld
 
         GameObject firePit = SimplePiece("fire_pit", "$piece_firepit", Piece.PieceCategory.Misc, new Vector3(1.5f, 0.3f, 1.5f), Req(stone, 5), Req(wood, 2));
         GameObject workbench = SimplePiece("piece_workbench", "$piece_workbench", Piece.PieceCategory.Crafting, new Vector3(2f, 1f, 1f), Req(wood, 10));
-        workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        workbench.AddComponent<CraftingStation>();
         GameObject wall = SimplePiece("wood_wall", "$piece_woodwall", Piece.PieceCategory.Building, new Vector3(2f, 2f, 0.2f), Req(wood, 2));
         GameObject barrel = Barrel(Req(wood, 10));
         CookingStation(Req(wood, 4));

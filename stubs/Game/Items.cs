@@ -18,8 +18,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) { return x == other.x && y == other.y; }
     public override bool Equals(object obj) { return obj is Vector2i other && Equals(other); }
     public override int GetHashCode() { return x * 1000003 ^ y; }
-    public static bool operator ==(Vector2i a, Vector2i b) { return a.Equals(b); }
-    public static bool operator !=(Vector2i a, Vector2i b) { return !a.Equals(b); }
     public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
@@ -262,21 +260,6 @@ public class Inventory
         if (!m_inventory.Remove(item))
         {
             return false;
-        }
-        Changed();
-        return true;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (item == null || !m_inventory.Contains(item))
-        {
-            return false;
-        }
-        item.m_stack -= Math.Min(amount, item.m_stack);
-        if (item.m_stack <= 0)
-        {
-            m_inventory.Remove(item);
         }
         Changed();
         return true;

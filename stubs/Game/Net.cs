@@ -28,7 +28,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public ISocket m_socket;
-    public string m_playerName = "";
 }
 
 public class ZNet
@@ -85,7 +84,7 @@ public class ZNet
     internal ZNetPeer AddPeer(long uid, string hostName, bool admin)
     {
         m_peers.RemoveAll(p => p.m_uid == uid);
-        ZNetPeer peer = new ZNetPeer { m_uid = uid, m_socket = new ZStandInSocket(hostName), m_playerName = hostName };
+        ZNetPeer peer = new ZNetPeer { m_uid = uid, m_socket = new ZStandInSocket(hostName) };
         m_peers.Add(peer);
         m_adminList.Remove(hostName);
         if (admin)

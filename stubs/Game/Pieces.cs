@@ -22,8 +22,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 
     public string m_name = "";
@@ -48,7 +46,6 @@ public class Piece : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class WearNTear : MonoBehaviour

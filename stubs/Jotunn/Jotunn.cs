@@ -19,10 +19,8 @@ namespace Jotunn
 
         public static void LogDebug(object data) => Source.LogDebug(data);
         public static void LogInfo(object data) => Source.LogInfo(data);
-        public static void LogMessage(object data) => Source.LogMessage(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
         public static void LogError(object data) => Source.LogError(data);
-        public static void LogFatal(object data) => Source.LogFatal(data);
     }
 }
 
@@ -50,25 +48,17 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness versionStrictness)
         {
-            EnforceModOnClients = level;
-            EnforceSameVersion = versionStrictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
 namespace Jotunn.Configs
 {
-    // Read by a configuration manager UI; here only kept on the entry's Tags.
+    // Read by a configuration manager UI; nothing reads it here.
     public class ConfigurationManagerAttributes
     {
         public int? Order;
         public bool? IsAdvanced;
-        public bool? Browsable;
-        public bool? ReadOnly;
-        public bool IsAdminOnly;
     }
 
     public static class PieceTables
@@ -82,26 +72,19 @@ namespace Jotunn.Configs
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
 
         public string Item { get; set; }
         public int Amount { get; set; }
-        public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
     }
 
     public class PieceConfig
     {
         private readonly List<RequirementConfig> requirements = new List<RequirementConfig>();
 
-        public string Name { get; set; }
-        public string Description { get; set; }
         public string PieceTable { get; set; }
         public string Category { get; set; }
         public string CraftingStation { get; set; }
-        public Sprite Icon { get; set; }
 
         public RequirementConfig[] Requirements
         {
@@ -131,7 +114,6 @@ namespace Jotunn.Entities
         {
             PiecePrefab = piecePrefab;
             Piece = piecePrefab ? piecePrefab.GetComponent<Piece>() : null;
-            FixReference = fixReference;
             Config = pieceConfig ?? new PieceConfig();
             PieceTable = Config.PieceTable;
             Category = Config.Category;
@@ -139,7 +121,6 @@ namespace Jotunn.Entities
 
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public bool FixReference { get; set; }
         public PieceConfig Config { get; }
         public string PieceTable { get; set; }
         public string Category { get; set; }
@@ -150,18 +131,11 @@ namespace Jotunn.Extensions
 {
     public static class ConfigFileExtensions
     {
-        // synced entries are admin-only: the attributes say so for the configuration manager and the server sync.
+        // synced, order and the attributes are for the configuration manager and the server sync; nothing reads them here.
         public static ConfigEntry<T> BindConfig<T>(this ConfigFile config, string section, string key, T defaultValue, string description,
             bool synced = true, int? order = null, AcceptableValueBase acceptableValues = null, ConfigurationManagerAttributes configAttributes = null)
         {
-            ConfigurationManagerAttributes attributes = configAttributes ?? new ConfigurationManagerAttributes();
-            attributes.IsAdminOnly = synced;
-            if (order.HasValue)
-            {
-                attributes.Order = order;
-            }
-
-            return config.Bind(section, key, defaultValue, new ConfigDescription(description, acceptableValues, attributes));
+            return config.Bind(section, key, defaultValue, new ConfigDescription(description, acceptableValues));
         }
     }
 }

@@ -56,11 +56,6 @@ namespace Jotunn.Managers
             return ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
         }
 
-        public GameObject CreateClonedPrefab(string name, string baseName)
-        {
-            return CreateClonedPrefab(name, GetPrefab(baseName));
-        }
-
         public GameObject CreateClonedPrefab(string name, GameObject prefab)
         {
             if (!prefab || string.IsNullOrEmpty(name))
@@ -153,21 +148,6 @@ namespace Jotunn.Managers
                 return;
             }
 
-            if (!string.IsNullOrEmpty(config.Name))
-            {
-                piece.m_name = config.Name;
-            }
-
-            if (config.Description != null)
-            {
-                piece.m_description = config.Description;
-            }
-
-            if (config.Icon)
-            {
-                piece.m_icon = config.Icon;
-            }
-
             if (!string.IsNullOrEmpty(customPiece.Category))
             {
                 piece.m_category = AddPieceCategory(customPiece.Category);
@@ -201,9 +181,7 @@ namespace Jotunn.Managers
                 resources.Add(new Piece.Requirement
                 {
                     m_resItem = item,
-                    m_amount = requirement.Amount,
-                    m_amountPerLevel = requirement.AmountPerLevel,
-                    m_recover = requirement.Recover
+                    m_amount = requirement.Amount
                 });
             }
 

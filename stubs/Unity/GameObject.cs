@@ -12,7 +12,6 @@ public enum PrimitiveType
 
 public sealed class GameObject : Object
 {
-    internal static readonly List<GameObject> all = new List<GameObject>();
     internal readonly List<Component> components = new List<Component>();
     internal bool activeSelfValue = true;
 
@@ -30,14 +29,12 @@ public sealed class GameObject : Object
         Transform t = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
         t.gameObjectValue = this;
         this.components.Add(t);
-        all.Add(this);
         foreach (Type c in components)
         {
             if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
         }
     }
 
-    public GameObject gameObject => this;
     public Transform transform => (Transform)components[0];
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
@@ -102,16 +99,6 @@ public sealed class GameObject : Object
         return default(T);
     }
 
-    public T[] GetComponents<T>()
-    {
-        var list = new List<T>();
-        foreach (Component c in components)
-        {
-            if (c is T t) list.Add(t);
-        }
-        return list.ToArray();
-    }
-
     public T GetComponentInChildren<T>(bool includeInactive = false)
     {
         T[] found = GetComponentsInChildren<T>(includeInactive);
@@ -166,10 +153,8 @@ public class Component : Object
         set { if (gameObjectValue != null) gameObjectValue.name = value; else base.name = value; }
     }
     public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
-    public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectValue.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectValue.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => gameObjectValue.GetComponentInParent<T>(includeInactive);
 }
 
 public class Transform : Component, IEnumerable
@@ -188,7 +173,7 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation { get { return localRotationValue; } set { localRotationValue = Quaternion.Normalize(value); } }
     public Vector3 localScale { get { return localScaleValue; } set { localScaleValue = value; } }
 
-    public Transform parent { get { return parentValue; } set { SetParent(value, true); } }
+    public Transform parent => parentValue;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -215,10 +200,6 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 lossyScale => parentValue != null ? localToWorldMatrix.lossyScale : localScaleValue;
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {

@@ -10,19 +10,6 @@ public struct Vector2
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public float sqrMagnitude => x * x + y * y;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
     public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ")";
@@ -32,10 +19,8 @@ public struct Vector2Int
 {
     public int x, y;
     public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-    public static Vector2Int zero => new Vector2Int(0, 0);
     public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
     public override bool Equals(object o) => o is Vector2Int v && x == v.x && y == v.y;
     public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => "(" + x + ", " + y + ")";
@@ -45,7 +30,6 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -59,15 +43,11 @@ public struct Vector3
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
         new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
@@ -103,8 +83,6 @@ public struct Quaternion
         return v + t * q.w + Vector3.Cross(u, t);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q)
     {
@@ -127,7 +105,6 @@ public struct Quaternion
     // Unity order: Z first, then X, then Y (q = Y * X * Z).
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
     public Vector3 eulerAngles
     {
@@ -190,7 +167,7 @@ public struct Matrix4x4
     private Matrix4x4(System.Numerics.Matrix4x4 n) { this.n = n; }
     public static Matrix4x4 zero => new Matrix4x4();
     public static Matrix4x4 identity => new Matrix4x4(System.Numerics.Matrix4x4.Identity);
-    public float this[int row, int column] { get { return n[column, row]; } set { n[column, row] = value; } }
+    public float this[int row, int column] => n[column, row];
     public Vector4 GetColumn(int i) => new Vector4(n[i, 0], n[i, 1], n[i, 2], n[i, 3]);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4(b.n * a.n);
     public Vector3 MultiplyPoint3x4(Vector3 p) => N(System.Numerics.Vector3.Transform(N(p), n));
@@ -224,14 +201,13 @@ public struct Bounds
 {
     private Vector3 m_Center, m_Extents;
     public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
-    public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-    public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
-    public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-    public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-    public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+    public Vector3 center => m_Center;
+    public Vector3 extents => m_Extents;
+    public Vector3 size => m_Extents * 2f;
+    public Vector3 min => m_Center - m_Extents;
+    public Vector3 max => m_Center + m_Extents;
     public void SetMinMax(Vector3 mn, Vector3 mx) { m_Extents = (mx - mn) * 0.5f; m_Center = mn + m_Extents; }
     public void Encapsulate(Vector3 p) { SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p)); }
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
 }
 
@@ -239,8 +215,6 @@ public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Vector2 position => new Vector2(x, y);
-    public Vector2 size => new Vector2(width, height);
     public override string ToString() =>
         "(x:" + Mathf.F(x) + ", y:" + Mathf.F(y) + ", width:" + Mathf.F(width) + ", height:" + Mathf.F(height) + ")";
 }
@@ -251,10 +225,7 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object o) => o is Color v && r == v.r && g == v.g && b == v.b && a == v.a;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() =>
@@ -274,19 +245,10 @@ public static class Mathf
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (float f in v) m = f > m ? f : m; return m; }
-    public static int Max(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int f in v) m = f > m ? f : m; return m; }
-    public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (float f in v) m = f < m ? f : m; return m; }
-    public static int Min(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int f in v) m = f < m ? f : m; return m; }
     public static float Abs(float v) => Math.Abs(v);
-    public static int Abs(int v) => Math.Abs(v);
     public static int RoundToInt(float v) => (int)Math.Round(v);
     public static int CeilToInt(float v) => (int)Math.Ceiling(v);
-    public static float Sqrt(float v) => (float)Math.Sqrt(v);
-    public static float Sin(float v) => (float)Math.Sin(v);
-    public static float Cos(float v) => (float)Math.Cos(v);
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 }

@@ -45,32 +45,10 @@ public class Object
     public static void Destroy(Object obj) => Lifecycle.DestroyObject(obj);
     public static void DestroyImmediate(Object obj) => Lifecycle.DestroyObject(obj);
 
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-    {
-        var result = new List<T>();
-        foreach (GameObject go in GameObject.all.ToArray())
-        {
-            if (!go || (!includeInactive && !go.activeInHierarchy)) continue;
-            if (go is T g) result.Add(g);
-            foreach (Component c in go.components)
-            {
-                if (c is T t && c) result.Add(t);
-            }
-        }
-        return result.ToArray();
-    }
-
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-        (T)Cloner.Clone(original, parent, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+        (T)Cloner.Clone(original, parent, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-        (T)Cloner.Clone(original, null, false, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Cloner.Clone(original, parent, false, position, rotation);
+        (T)Cloner.Clone(original, null, position, rotation);
 }
 
 // Copies a GameObject tree the way Unity's Instantiate does: public and [SerializeField] fields of
@@ -84,7 +62,7 @@ internal static class Cloner
         typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(RectTransform),
     };
 
-    internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+    internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
     {
         if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -104,15 +82,10 @@ internal static class Cloner
             CopyFields(pair.Key, pair.Value, map);
         }
 
-        Transform t = root.transform, st = source.transform;
+        Transform t = root.transform;
         if (parent)
         {
             t.AttachQuietly(parent);
-            if (worldPositionStays)
-            {
-                t.position = st.position;
-                t.rotation = st.rotation;
-            }
         }
         if (position.HasValue)
         {

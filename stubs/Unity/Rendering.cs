@@ -46,21 +46,6 @@ public class Renderer : Component
         set { materialArray = value != null ? (Material[])value.Clone() : new Material[0]; }
     }
 
-    // Like Unity, reading material gives this renderer its own copy named "... (Instance)".
-    public Material material
-    {
-        get
-        {
-            Material m = sharedMaterial;
-            if (m && !m.name.EndsWith(" (Instance)", StringComparison.Ordinal))
-            {
-                sharedMaterial = m = new Material(m) { name = m.name + " (Instance)" };
-            }
-            return m;
-        }
-        set { sharedMaterial = value; }
-    }
-
     // Until set, the mesh's own bounds (MeshFilter's for a MeshRenderer, sharedMesh's for a skinned one).
     public Bounds localBounds
     {
@@ -120,14 +105,14 @@ public class Material : Object
     {
         shader = source.shader;
         name = source.name;
+        color = source.color;
         properties = new Dictionary<string, object>(source.properties);
         keywords = new HashSet<string>(source.keywords);
     }
 
     public Shader shader { get; set; }
-    public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+    public Color color { get; set; } = Color.white;
     public void SetColor(string name, Color value) => properties[name] = value;
-    public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : name == "_Color" ? Color.white : Color.clear;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
     internal override Object CloneAsset() => new Material(this);
@@ -167,7 +152,6 @@ public struct LOD
 public sealed class LODGroup : Component
 {
     private LOD[] lods = new LOD[0];
-    public bool enabled { get; set; } = true;
     public LOD[] GetLODs() => Copy(lods);
     public void SetLODs(LOD[] value) => lods = Copy(value ?? new LOD[0]);
 
@@ -215,23 +199,15 @@ public sealed class Texture2D : Texture
     {
         this.width = width;
         this.height = height;
-        format = textureFormat;
     }
-
-    public TextureFormat format { get; }
 }
 
 public sealed class Sprite : Object
 {
-    public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-
-    // pivot is given normalised (0..1) and kept in pixels, as Unity does.
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
     {
         if (!texture) throw new ArgumentNullException(nameof(texture));
-        return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+        return new Sprite();
     }
 }
 

@@ -11,7 +11,7 @@ namespace UnityEngine;
 // MonoBehaviour in creation order; then coroutines resume (null: next frame; WaitForSecondsRealtime: unscaledTime).
 public static class UnityStub
 {
-    public static float FrameSeconds { get; set; } = 0.1f;
+    public static float FrameSeconds { get; } = 0.1f;
 
     public static void PressKey(KeyCode key) => Input.pending.Add(key);
 
@@ -223,7 +223,6 @@ internal static class Lifecycle
     {
         GameObject go = t.gameObjectValue;
         go.destroyed = true;
-        GameObject.all.Remove(go);
         foreach (Component c in go.components)
         {
             c.destroyed = true;
@@ -367,7 +366,7 @@ public static class Time
     public static float unscaledTime { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static int frameCount { get; internal set; }
-    public static float timeScale { get; set; } = 1f;
+    public static float timeScale { get; } = 1f;
 }
 
 public static class Input

@@ -94,7 +94,6 @@ namespace UnityEngine.UI
         public float normalizedValue
         {
             get { return m_MaxValue == m_MinValue ? 0f : Clamp01((value - m_MinValue) / (m_MaxValue - m_MinValue)); }
-            set { this.value = m_MinValue + (m_MaxValue - m_MinValue) * Clamp01(value); }
         }
 
         public SliderEvent onValueChanged
