@@ -587,6 +587,14 @@ namespace DynamicStorageMeatRack
                 plugin.GetLiveCalibrationRevision(prefabName) : 0;
 
             int touchedRevision;
+            // The touched map is this client's memory: an editor override saved on another
+            // client, or before a reload, counts as touched when this client first reads it.
+            if (currentVisualProfile != null && currentVisualProfile.HasEditorOverride(prefabName) &&
+                !editorTouchedCalibrationRevision.ContainsKey(prefabName))
+            {
+                editorTouchedCalibrationRevision[prefabName] = liveCalibrationRevision;
+            }
+
             if (plugin != null && plugin.AdvancedCalibrationEnabled &&
                 liveCalibrationRevision > 0)
             {

@@ -372,11 +372,13 @@ namespace DynamicStorageMeatRack
                     ":" + tuning.ScaleVariance.ToString("R");
             }
 
-            if (appearance != null)
+            DynamicStorageMeatRackPlugin config = DynamicStorageMeatRackPlugin.Current;
+            if (appearance != null || config != null)
             {
                 for (int i = 0; i < MaxVisibleMeat; i++)
                 {
-                    Vector3 offset = appearance.GetHookAnchorOffset(i);
+                    // The same offsets BuildHookAnchors hangs the meat at.
+                    Vector3 offset = appearance != null ? appearance.GetHookAnchorOffset(i) : config.GetHookAnchorOffset(i);
                     signature += "|H" + i + ":" + offset.x.ToString("R") + ":" + offset.y.ToString("R") + ":" + offset.z.ToString("R");
                 }
             }

@@ -237,8 +237,10 @@ namespace DynamicStorageMeatRack
                 {
                     // An override is kept only when its meat tuning survived parsing, so override
                     // names always have a matching tuning.
-                    foreach (string name in sections[3].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string entry in sections[3].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
+                        // Normalized as the meat entries are, so an override keeps its tuning.
+                        string name = MeatCatalog.NormalizePrefabName(entry);
                         if (parsed.meatTunings.ContainsKey(name))
                         {
                             parsed.editorOverrides.Add(name);

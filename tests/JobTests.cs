@@ -345,15 +345,17 @@ namespace DynamicStorageMeatRack.Tests
         [Fact]
         public void LiveCalibration_RehangsEveryRackAndLeavesPlacedRacksAsSaved()
         {
-            int a = World.PlaceRack(), b = World.PlaceRack();
-            World.Run($"add {a} RawMeat 20", $"add {b} RawMeat 20");
-            float hookX = World.Rack(a).transform.Find(Meat0).localPosition.x;
+            int a = World.PlaceRack(), b = World.PlaceRack(), bare = World.PlaceRack();
+            Object.Destroy(World.Get<MeatRackAppearance>(bare)); // a rack with no appearance hangs at the config's hooks
+            World.Run($"add {a} RawMeat 20", $"add {b} RawMeat 20", $"add {bare} RawMeat 20");
+            float hookX = World.Rack(a).transform.Find(Meat0).localPosition.x, bareX = World.Rack(bare).transform.Find(Meat0).localPosition.x;
             try
             {
                 World.Run(Calibration + "true", BoarScale + "2");
                 Assert.Equal((2f, 2f), (Pose(a).localScale.x, Pose(b).localScale.x));
                 World.Run(Hook1X + "0.9");
                 Assert.All(new[] { a, b }, n => Assert.Equal(hookX + 0.4f, World.Rack(n).transform.Find(Meat0).localPosition.x, 3));
+                Assert.Equal(bareX + 0.4f, World.Rack(bare).transform.Find(Meat0).localPosition.x, 3);
 
                 string meat = Click(World.Run($"look {a}", "key P", "ui"), "button \"Boar Meat\"");
                 World.Run($"slide {Control(meat, "slider \"Overall scale\"")} 0.5", "key Escape");

@@ -200,11 +200,12 @@ namespace DynamicStorageMeatRack.Tests
             Assert.Equal(Plugin.GetHookAnchorOffset(4), back.GetHookOffset(4));
 
             // Accepted with losses: version 1 has no overrides, a bad non-legacy meat entry and an
-            // override without a tuning are dropped on their own.
+            // override without a tuning are dropped on their own; an override's name is
+            // normalized as its meat entry's is.
             Assert.True(MeatRackVisualProfile.TryDeserialize("1|" + s[1] + "|" + s[2], out MeatRackVisualProfile v1));
             Assert.False(v1.HasEditorOverride("RawMeat"));
             string noFish = string.Join(";", s[1].Split(';').Select(e => e.StartsWith("Fish12,") ? "Fish12,1,2" : e));
-            Assert.True(MeatRackVisualProfile.TryDeserialize("2|" + noFish + "|" + s[2] + "|RawMeat;Ghost", out MeatRackVisualProfile lossy));
+            Assert.True(MeatRackVisualProfile.TryDeserialize("2|" + noFish + "|" + s[2] + "|RawMeat(Clone);Ghost", out MeatRackVisualProfile lossy));
             Assert.False(lossy.HasMeatTuning("Fish12"));
             Assert.False(lossy.HasEditorOverride("Ghost"));
             Assert.True(lossy.HasEditorOverride("RawMeat"));
@@ -396,6 +397,10 @@ namespace DynamicStorageMeatRack.Tests
 
                 Assert.True(rack.TryApplyEditorMeatTuning("RawMeat", 0, 0.5f, out string result), result);
                 Assert.Equal(0.5f, rack.GetMeatVisualTuning("RawMeat").Scale);
+                int other = World.PlaceRack(); // another client's copy of the rack keeps its edit too
+                World.Zdo(other).Set("DSMR.Appearance.MeatProfile", World.Zdo(n).GetString("DSMR.Appearance.MeatProfile", ""));
+                World.Run("frames 3");
+                Assert.Equal(0.5f, World.Get<MeatRackAppearance>(other).GetMeatVisualTuning("RawMeat").Scale);
                 global.BoxedValue = true;
                 Assert.Equal(2f, rack.GetMeatVisualTuning("RawMeat").Scale);
                 global.BoxedValue = false;
