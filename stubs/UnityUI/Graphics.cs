@@ -39,47 +39,21 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
     {
-        [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_RaycastTarget = true;
+        public virtual Color color { get; set; } = Color.white;
 
-        public virtual Color color
-        {
-            get { return m_Color; }
-            set { m_Color = value; }
-        }
-
-        public virtual bool raycastTarget
-        {
-            get { return m_RaycastTarget; }
-            set { m_RaycastTarget = value; }
-        }
+        public virtual bool raycastTarget { get; set; } = true;
     }
 
     public class Image : Graphic
     {
-        [SerializeField] private Sprite m_Sprite;
-        [SerializeField] private bool m_PreserveAspect;
+        public Sprite sprite { get; set; }
 
-        public Sprite sprite
-        {
-            get { return m_Sprite; }
-            set { m_Sprite = value; }
-        }
-
-        public bool preserveAspect
-        {
-            get { return m_PreserveAspect; }
-            set { m_PreserveAspect = value; }
-        }
+        public bool preserveAspect { get; set; }
     }
 
     public class Text : Graphic
     {
         [SerializeField] private string m_Text = string.Empty;
-        [SerializeField] private Font m_Font;
-        [SerializeField] private int m_FontSize = 14;
-        [SerializeField] private FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] private TextAnchor m_Alignment = TextAnchor.UpperLeft;
 
         public virtual string text
         {
@@ -87,28 +61,12 @@ namespace UnityEngine.UI
             set { m_Text = value ?? string.Empty; }
         }
 
-        public Font font
-        {
-            get { return m_Font; }
-            set { m_Font = value; }
-        }
+        public Font font { get; set; }
 
-        public int fontSize
-        {
-            get { return m_FontSize; }
-            set { m_FontSize = value; }
-        }
+        public int fontSize { get; set; } = 14;
 
-        public FontStyle fontStyle
-        {
-            get { return m_FontStyle; }
-            set { m_FontStyle = value; }
-        }
+        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
 
-        public TextAnchor alignment
-        {
-            get { return m_Alignment; }
-            set { m_Alignment = value; }
-        }
+        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
     }
 }

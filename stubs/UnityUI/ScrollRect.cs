@@ -5,9 +5,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] private RectTransform m_Content;
         [SerializeField] private RectTransform m_Viewport;
-        [SerializeField] private bool m_Horizontal = true;
-        [SerializeField] private bool m_Vertical = true;
-        [SerializeField] private float m_ScrollSensitivity = 1f;
 
         public RectTransform content
         {
@@ -21,23 +18,11 @@ namespace UnityEngine.UI
             set { m_Viewport = value; }
         }
 
-        public bool horizontal
-        {
-            get { return m_Horizontal; }
-            set { m_Horizontal = value; }
-        }
+        public bool horizontal { get; set; } = true;
 
-        public bool vertical
-        {
-            get { return m_Vertical; }
-            set { m_Vertical = value; }
-        }
+        public bool vertical { get; set; } = true;
 
-        public float scrollSensitivity
-        {
-            get { return m_ScrollSensitivity; }
-            set { m_ScrollSensitivity = value; }
-        }
+        public float scrollSensitivity { get; set; } = 1f;
 
         // 1 shows the top of the content, 0 its bottom, measured from the rects' anchors and sizes.
         public float verticalNormalizedPosition
