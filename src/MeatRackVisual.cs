@@ -175,13 +175,13 @@ namespace DynamicStorageMeatRack
 
         internal void SetEditorPreview(string prefabName)
         {
-            string normalized = MeatCatalog.IsSupported(prefabName) ? prefabName : null;
-            if (string.Equals(editorPreviewPrefab, normalized, System.StringComparison.Ordinal))
+            string supportedPrefab = MeatCatalog.IsSupported(prefabName) ? prefabName : null;
+            if (string.Equals(editorPreviewPrefab, supportedPrefab, System.StringComparison.Ordinal))
             {
                 return;
             }
 
-            editorPreviewPrefab = normalized;
+            editorPreviewPrefab = supportedPrefab;
             Refresh(pendingStorage != null ? pendingStorage : GetComponent<MeatRackStorage>());
         }
 
@@ -520,16 +520,16 @@ namespace DynamicStorageMeatRack
                 return null;
             }
 
-            int long_axis;
-            int wide_axis;
-            int thick_axis;
-            GetShapeAxes(modelBounds.size, out long_axis, out wide_axis, out thick_axis);
-            Vector3 target_axis = AxisVector(long_axis);
-            Vector3 target_shape = Vector3.one;
-            SetAxisValue(ref target_shape, long_axis, tuning.LengthScale);
-            SetAxisValue(ref target_shape, wide_axis, tuning.WidthScale);
-            SetAxisValue(ref target_shape, thick_axis, tuning.ThicknessScale);
-            shapeObject.transform.localScale = target_shape;
+            int lengthAxis;
+            int widthAxis;
+            int thicknessAxis;
+            GetShapeAxes(modelBounds.size, out lengthAxis, out widthAxis, out thicknessAxis);
+            Vector3 lengthAxisVector = AxisVector(lengthAxis);
+            Vector3 shapeScale = Vector3.one;
+            SetAxisValue(ref shapeScale, lengthAxis, tuning.LengthScale);
+            SetAxisValue(ref shapeScale, widthAxis, tuning.WidthScale);
+            SetAxisValue(ref shapeScale, thicknessAxis, tuning.ThicknessScale);
+            shapeObject.transform.localScale = shapeScale;
 
             float uniformScale = Mathf.Max(0.01f, tuning.Scale);
             // When the meat should not scale with the rack, the rack multiplier is divided out
@@ -542,7 +542,7 @@ namespace DynamicStorageMeatRack
             // The longest bounds axis is turned to point up, so the meat hangs lengthwise whatever
             // axis the prefab was modelled along. The tuning rotation is applied after this
             // alignment.
-            Quaternion shapeRotation = Quaternion.FromToRotation(target_axis, Vector3.up);
+            Quaternion shapeRotation = Quaternion.FromToRotation(lengthAxisVector, Vector3.up);
             Quaternion rotation = Quaternion.Euler(tuning.RotationX, tuning.RotationY, tuning.RotationZ) * shapeRotation;
             // The mesh bounds are re-centred on the ShapeScale origin. The non-uniform shape scale
             // then stretches the meat about its centre, so the top-anchor maths below stays
@@ -558,7 +558,7 @@ namespace DynamicStorageMeatRack
             // The top anchor must be computed with the same shape scale, uniform scale and
             // rotation applied to the pose. The pose is then shifted by the negative of it, so the
             // highest point of the rotated meat sits exactly on the hook.
-            Vector3 transformedTopAnchorOffset = CalculateTransformedTopAnchor(modelBounds, target_shape, uniformScale, rotation);
+            Vector3 transformedTopAnchorOffset = CalculateTransformedTopAnchor(modelBounds, shapeScale, uniformScale, rotation);
             poseObject.transform.localPosition = -transformedTopAnchorOffset;
             poseObject.transform.localRotation = rotation;
             poseObject.transform.localScale = Vector3.one * uniformScale;
