@@ -433,7 +433,7 @@ namespace DynamicStorageMeatRack
             // meatIndex advances for every definition, even skipped ones, so section numbers keep
             // the catalogue position. FishAnglerRaw gets no global visual entries, and
             // GlobalMeatVisualOverrideApplies is therefore false for it.
-            foreach (MeatDefinition definition in MeatCatalog.Definitions)
+            foreach (MeatDefinition definition in MeatCatalog.CalibrationDefinitions)
             {
                 if (definition.PrefabName != "FishAnglerRaw")
                 {
@@ -1188,7 +1188,7 @@ namespace DynamicStorageMeatRack
             skinnedRendererCount = 0;
             alignmentOffset = Vector3.zero;
 
-            GameObject rackVisual = new GameObject("DSMR_IronRackVisual");
+            GameObject rackVisual = new GameObject(MeatRackVisual.RackVisualName);
             rackVisual.transform.SetParent(prefab.transform, false);
             rackVisual.transform.localPosition = Vector3.zero;
             rackVisual.transform.localRotation = Quaternion.identity;
@@ -1218,7 +1218,7 @@ namespace DynamicStorageMeatRack
             // A zeroed result is assigned first, so the out value is defined even if Build throws.
             result = new RackColliderReconstructor.Result(0, 0, 0, 0, 0);
 
-            GameObject rackCollision = new GameObject("DSMR_IronRackCollision");
+            GameObject rackCollision = new GameObject(RackColliderReconstructor.CollisionRootName);
             rackCollision.transform.SetParent(prefab.transform, false);
             rackCollision.transform.localPosition = Vector3.zero;
             rackCollision.transform.localRotation = Quaternion.identity;

@@ -41,7 +41,7 @@ namespace DynamicStorageMeatRack
         internal static int CandidateCount => Candidates.Length + Configured.Count;
         internal static int FoundCount => Found.Count;
         internal static int SupportedCount => Found.Count;
-        internal static IEnumerable<MeatDefinition> Definitions => CalibrationCandidates;
+        internal static IEnumerable<MeatDefinition> CalibrationDefinitions => CalibrationCandidates;
 
         // Legacy saves used the first calibration slots, up to Seal Blubber.
         internal static IEnumerable<MeatDefinition> LegacyCalibrationDefinitions
@@ -116,9 +116,9 @@ namespace DynamicStorageMeatRack
             try
             {
                 var prefab = PrefabManager.Instance.GetPrefab(candidate.PrefabName);
-                // The bool casts use Unity's overloaded truthiness, so destroyed objects count as
+                // These checks use Unity's overloaded truthiness, so destroyed objects count as
                 // missing just like null ones.
-                if (!(bool)prefab || !(bool)prefab.GetComponent<ItemDrop>())
+                if (!prefab || !prefab.GetComponent<ItemDrop>())
                 {
                     Jotunn.Logger.LogWarning($"Meat/fish prefab unavailable or not an ItemDrop: {candidate.PrefabName}");
                     return;

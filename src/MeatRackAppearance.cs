@@ -747,13 +747,13 @@ namespace DynamicStorageMeatRack
             // and its ZDO position stay put and collision tracks the visible rack.
             Vector3 offset = Vector3.up * heightOffset;
 
-            Transform visual = FindDescendant(transform, "DSMR_IronRackVisual");
+            Transform visual = FindDescendant(transform, MeatRackVisual.RackVisualName);
             if (visual)
             {
                 visual.localPosition = offset;
             }
 
-            Transform collision = FindDescendant(transform, "DSMR_IronRackCollision");
+            Transform collision = FindDescendant(transform, RackColliderReconstructor.CollisionRootName);
             if (collision)
             {
                 collision.localPosition = offset;
@@ -764,13 +764,13 @@ namespace DynamicStorageMeatRack
         {
             Quaternion rotation = Quaternion.Euler(0f, degrees, 0f);
 
-            Transform visual = FindDescendant(transform, "DSMR_IronRackVisual");
+            Transform visual = FindDescendant(transform, MeatRackVisual.RackVisualName);
             if (visual)
             {
                 visual.localRotation = rotation;
             }
 
-            Transform collision = FindDescendant(transform, "DSMR_IronRackCollision");
+            Transform collision = FindDescendant(transform, RackColliderReconstructor.CollisionRootName);
             if (collision)
             {
                 collision.localRotation = rotation;

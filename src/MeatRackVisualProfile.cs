@@ -34,7 +34,7 @@ namespace DynamicStorageMeatRack
         internal static MeatRackVisualProfile Capture(DynamicStorageMeatRackPlugin plugin)
         {
             var profile = new MeatRackVisualProfile();
-            foreach (MeatDefinition definition in MeatCatalog.Definitions)
+            foreach (MeatDefinition definition in MeatCatalog.CalibrationDefinitions)
             {
                 profile.meatTunings[definition.PrefabName] = plugin != null
                     ? plugin.GetMeatVisualTuning(definition.PrefabName)

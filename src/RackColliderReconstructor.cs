@@ -176,13 +176,13 @@ namespace DynamicStorageMeatRack
             string geometry = DescribeGeometry(clone);
             // The logged position includes the alignment offset, matching where the holder
             // actually ends up.
-            return "Iron rack blocking collider #" + index.ToString() +
+            return "Iron rack blocking collider #" + index +
                 ": path='" + path + "', type=" + source.GetType().Name +
-                ", layer=" + source.gameObject.layer.ToString() +
+                ", layer=" + source.gameObject.layer +
                 ", reconstructedPos=" + RackVisualReconstructor.Format(snapshot.Position + alignmentOffset) +
                 ", reconstructedEuler=" + RackVisualReconstructor.Format(snapshot.Rotation.eulerAngles) +
                 ", reconstructedScale=" + RackVisualReconstructor.Format(snapshot.Scale) +
-                ", " + geometry + ", sanitized=" + snapshot.SanitizedCount.ToString() + ".";
+                ", " + geometry + ", sanitized=" + snapshot.SanitizedCount + ".";
         }
 
         private static string DescribeGeometry(Collider collider)
@@ -199,7 +199,7 @@ namespace DynamicStorageMeatRack
                 return "center=" + RackVisualReconstructor.Format(capsule.center) +
                     ", radius=" + capsule.radius.ToString("0.###") +
                     ", height=" + capsule.height.ToString("0.###") +
-                    ", direction=" + capsule.direction.ToString();
+                    ", direction=" + capsule.direction;
             }
             var sphere = collider as SphereCollider;
             if (sphere)
@@ -213,7 +213,7 @@ namespace DynamicStorageMeatRack
                 // The mesh name is guarded with a placeholder so that logging cannot fail on a
                 // missing mesh.
                 return "mesh='" + (mesh.sharedMesh ? mesh.sharedMesh.name : "<null>") +
-                    "', convex=" + mesh.convex.ToString();
+                    "', convex=" + mesh.convex;
             }
             return "geometry=<unknown>";
         }

@@ -70,7 +70,7 @@ namespace DynamicStorageMeatRack
         internal string BuildDiagnosticLine(string prefix)
         {
             return prefix +
-                   " #" + Index.ToString() +
+                   " #" + Index +
                    ": path='" + SourcePath + "'" +
                    ", mesh='" + MeshName + "'" +
                    ", materials='" + Materials + "'" +
@@ -79,7 +79,7 @@ namespace DynamicStorageMeatRack
                    ", reconstructedPos=" + Format(ReconstructedPosition) +
                    ", reconstructedEuler=" + Format(ReconstructedEuler) +
                    ", reconstructedScale=" + Format(ReconstructedScale) +
-                   ", sanitized=" + SanitizedTransformCount.ToString() + ".";
+                   ", sanitized=" + SanitizedTransformCount + ".";
         }
 
         private static string Format(Vector3 value)
