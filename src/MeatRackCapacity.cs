@@ -19,9 +19,9 @@ namespace DynamicStorageMeatRack
         internal const int MigrationEnvelopeHeight = 10;
 
         private static readonly HashSet<MeatRackCapacity> Active = new HashSet<MeatRackCapacity>();
-        private static readonly FieldInfo InventoryWidth = AccessTools.Field(typeof(Inventory), "m_width");
-        private static readonly FieldInfo InventoryHeight = AccessTools.Field(typeof(Inventory), "m_height");
-        private static readonly MethodInfo ContainerIsInUse = AccessTools.Method(typeof(Container), "IsInUse", Type.EmptyTypes, null);
+        private static readonly FieldInfo InventoryWidthField = AccessTools.Field(typeof(Inventory), "m_width");
+        private static readonly FieldInfo InventoryHeightField = AccessTools.Field(typeof(Inventory), "m_height");
+        private static readonly MethodInfo ContainerIsInUseMethod = AccessTools.Method(typeof(Container), "IsInUse", Type.EmptyTypes);
         private static readonly MethodInfo InventoryChangedMethod = ResolveInventoryChangedMethod();
 
         private sealed class ItemSnapshot
@@ -83,14 +83,14 @@ namespace DynamicStorageMeatRack
         {
             // Iterates a copy because ReconcileCapacity can trigger enable or disable changes that
             // would modify the set during enumeration.
-            MeatRackCapacity[] items = new MeatRackCapacity[Active.Count];
-            Active.CopyTo(items);
-            foreach (MeatRackCapacity item in items)
+            MeatRackCapacity[] racks = new MeatRackCapacity[Active.Count];
+            Active.CopyTo(racks);
+            foreach (MeatRackCapacity rack in racks)
             {
-                if (item == null) continue;
-                item.nextRefresh = 0f;
-                item.ReconcileCapacity();
-                item.RefreshVisualFill();
+                if (rack == null) continue;
+                rack.nextRefresh = 0f;
+                rack.ReconcileCapacity();
+                rack.RefreshVisualFill();
             }
         }
 
@@ -141,8 +141,8 @@ namespace DynamicStorageMeatRack
                 CacheReferences();
                 DynamicStorageMeatRackPlugin plugin = DynamicStorageMeatRackPlugin.Current;
                 int configuredCapacity = plugin != null ? plugin.StorageCapacity : -1;
-                int width = inventory != null ? ReadDimension(InventoryWidth, inventory, container != null ? container.m_width : 0) : (container != null ? container.m_width : 0);
-                int height = inventory != null ? ReadDimension(InventoryHeight, inventory, container != null ? container.m_height : 0) : (container != null ? container.m_height : 0);
+                int width = inventory != null ? ReadDimension(InventoryWidthField, inventory, container != null ? container.m_width : 0) : (container != null ? container.m_width : 0);
+                int height = inventory != null ? ReadDimension(InventoryHeightField, inventory, container != null ? container.m_height : 0) : (container != null ? container.m_height : 0);
                 int stacks = CountStacks(inventory);
                 string bounds;
                 int outside, inaccessible;
@@ -187,7 +187,7 @@ namespace DynamicStorageMeatRack
             // Without the Awake patch or access to the size fields, a shrink could not be undone
             // or verified, so the rack stays at the envelope size.
             if (!MeatRackCapacityPatches.ProtectionAvailable ||
-                InventoryWidth == null || InventoryHeight == null)
+                InventoryWidthField == null || InventoryHeightField == null)
             {
                 EnsureAtLeastMigrationEnvelope();
                 lastSafetyAction = "Fail-closed: capacity load protection unavailable";
@@ -227,8 +227,8 @@ namespace DynamicStorageMeatRack
                 return;
             }
 
-            int currentWidth = ReadDimension(InventoryWidth, inventory, container.m_width);
-            int currentHeight = ReadDimension(InventoryHeight, inventory, container.m_height);
+            int currentWidth = ReadDimension(InventoryWidthField, inventory, container.m_width);
+            int currentHeight = ReadDimension(InventoryHeightField, inventory, container.m_height);
             int hiddenAtStable = CountInaccessibleStacks(inventory, targetWidth, targetHeight);
 
             // When both grids already match the target and no stack is hidden, nothing is moved or
@@ -331,10 +331,10 @@ namespace DynamicStorageMeatRack
             // Dimensions are committed only after items sit inside the target grid, so shrinking
             // can never leave a stack outside it; the read-back with a fallback of -1 catches a
             // write that failed silently.
-            WriteDimension(InventoryWidth, inventory, targetWidth);
-            WriteDimension(InventoryHeight, inventory, targetHeight);
-            if (ReadDimension(InventoryWidth, inventory, -1) != targetWidth ||
-                ReadDimension(InventoryHeight, inventory, -1) != targetHeight)
+            WriteDimension(InventoryWidthField, inventory, targetWidth);
+            WriteDimension(InventoryHeightField, inventory, targetHeight);
+            if (ReadDimension(InventoryWidthField, inventory, -1) != targetWidth ||
+                ReadDimension(InventoryHeightField, inventory, -1) != targetHeight)
             {
                 EnsureAtLeastMigrationEnvelope();
                 lastSafetyAction = "Deferred: inventory dimensions could not be verified";
@@ -360,14 +360,14 @@ namespace DynamicStorageMeatRack
         {
             if (container == null || inventory == null) return;
 
-            int currentWidth = ReadDimension(InventoryWidth, inventory, container.m_width);
-            int currentHeight = ReadDimension(InventoryHeight, inventory, container.m_height);
+            int currentWidth = ReadDimension(InventoryWidthField, inventory, container.m_width);
+            int currentHeight = ReadDimension(InventoryHeightField, inventory, container.m_height);
             int width = Mathf.Max(currentWidth, MigrationEnvelopeWidth);
             int height = Mathf.Max(currentHeight, MigrationEnvelopeHeight);
             container.m_width = width;
             container.m_height = height;
-            WriteDimension(InventoryWidth, inventory, width);
-            WriteDimension(InventoryHeight, inventory, height);
+            WriteDimension(InventoryWidthField, inventory, width);
+            WriteDimension(InventoryHeightField, inventory, height);
         }
 
         private bool CanMutateInventory()
@@ -379,10 +379,10 @@ namespace DynamicStorageMeatRack
         private bool IsContainerInUse(out bool known)
         {
             known = false;
-            if (container == null || ContainerIsInUse == null) return false;
+            if (container == null || ContainerIsInUseMethod == null) return false;
             try
             {
-                object result = ContainerIsInUse.Invoke(container, null);
+                object result = ContainerIsInUseMethod.Invoke(container, null);
                 if (result is bool)
                 {
                     known = true;
@@ -590,8 +590,8 @@ namespace DynamicStorageMeatRack
 
         private int RefreshHiddenStackObservation()
         {
-            int width = inventory != null ? ReadDimension(InventoryWidth, inventory, container != null ? container.m_width : 0) : 0;
-            int height = inventory != null ? ReadDimension(InventoryHeight, inventory, container != null ? container.m_height : 0) : 0;
+            int width = inventory != null ? ReadDimension(InventoryWidthField, inventory, container != null ? container.m_width : 0) : 0;
+            int height = inventory != null ? ReadDimension(InventoryHeightField, inventory, container != null ? container.m_height : 0) : 0;
             int hidden = CountInaccessibleStacks(inventory, width, height);
             if (hidden > 0)
             {
@@ -752,8 +752,8 @@ namespace DynamicStorageMeatRack
 
             try
             {
-                MethodInfo containerAwake = AccessTools.Method(typeof(Container), "Awake", null, null);
-                MethodInfo prefix = AccessTools.Method(typeof(MeatRackCapacityPatches), "ContainerAwakePrefix", null, null);
+                MethodInfo containerAwake = AccessTools.Method(typeof(Container), "Awake");
+                MethodInfo prefix = AccessTools.Method(typeof(MeatRackCapacityPatches), "ContainerAwakePrefix");
                 if (containerAwake == null || prefix == null)
                 {
                     Jotunn.Logger.LogError("Meat Rack capacity safety could not resolve Container.Awake. Capacity changes will fail closed.");
@@ -764,18 +764,18 @@ namespace DynamicStorageMeatRack
                     return false;
                 }
 
-                harmony.Patch(containerAwake, new HarmonyMethod(prefix), null, null, null, null);
+                harmony.Patch(containerAwake, new HarmonyMethod(prefix));
 
-                MethodInfo interactPrefix = AccessTools.Method(typeof(MeatRackCapacityPatches), "ContainerInteractPrefix", null, null);
+                MethodInfo interactPrefix = AccessTools.Method(typeof(MeatRackCapacityPatches), "ContainerInteractPrefix");
                 int interactPatches = 0;
                 // Every Interact overload is patched so that any way of opening the rack marks it
                 // as confirmed and triggers an immediate reconcile.
                 if (interactPrefix != null)
                 {
-                    foreach (MethodInfo interact in typeof(Container).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+                    foreach (MethodInfo interact in typeof(Container).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                     {
                         if (interact == null || interact.Name != "Interact") continue;
-                        harmony.Patch(interact, new HarmonyMethod(interactPrefix), null, null, null, null);
+                        harmony.Patch(interact, new HarmonyMethod(interactPrefix));
                         interactPatches++;
                     }
                 }
@@ -800,8 +800,8 @@ namespace DynamicStorageMeatRack
             // Load with the largest v1 envelope first, then reconcile to the user
             // setting on the next timer. This prevents Container.Awake() from
             // cutting a migrated 9x6 or 10x6 rack down to a stale 8x3 UI.
-            __instance.m_width = 10;
-            __instance.m_height = 10;
+            __instance.m_width = MeatRackCapacity.MigrationEnvelopeWidth;
+            __instance.m_height = MeatRackCapacity.MigrationEnvelopeHeight;
         }
 
         private static void ContainerInteractPrefix(Container __instance)

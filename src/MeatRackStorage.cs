@@ -622,7 +622,7 @@ namespace DynamicStorageMeatRack
                 return false;
             }
 
-            // Full Rack's restoration path handles guarded unknown fallbacks explicitly.
+            // Unrecognised stored items block every add until they are taken out.
             if (HasUnrecognizedStoredItems())
             {
                 return false;
