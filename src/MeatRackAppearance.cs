@@ -64,10 +64,10 @@ namespace DynamicStorageMeatRack
                 marker.transform.localPosition = new Vector3(0f, 1.4f, 0f);
                 marker.transform.localScale = Vector3.one * 0.18f;
                 // The collider is removed so the marker cannot block interaction or placement.
-                Collider bounds = marker.GetComponent<Collider>();
-                if (bounds)
+                Collider markerCollider = marker.GetComponent<Collider>();
+                if (markerCollider)
                 {
-                    Destroy(bounds);
+                    Destroy(markerCollider);
                 }
 
                 Renderer renderer = marker.GetComponent<Renderer>();

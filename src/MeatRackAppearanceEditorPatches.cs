@@ -59,7 +59,7 @@ namespace DynamicStorageMeatRack
                 // Capacity warnings are shown even on containers without the appearance or storage
                 // components, so they come before the early return below.
                 MeatRackCapacity capacity = __instance.GetComponent<MeatRackCapacity>();
-                if ((bool)capacity)
+                if (capacity)
                 {
                     __result += capacity.SafetyWarning;
                     if (plugin.ShowStorageDebugTooltip)
@@ -93,15 +93,15 @@ namespace DynamicStorageMeatRack
                 if (Input.GetKeyDown(KeyCode.R) && Time.frameCount != lastApplyFrame)
                 {
                     lastApplyFrame = Time.frameCount;
-                    bool changed = appearance.ApplyCurrentTemplateFromConfig(out string outcome);
+                    bool applied = appearance.ApplyCurrentTemplateFromConfig(out string outcome);
                     Player localPlayer = Player.m_localPlayer;
                     if (localPlayer)
                     {
-                        localPlayer.Message(MessageHud.MessageType.Center, outcome, 0, null);
+                        localPlayer.Message(MessageHud.MessageType.Center, outcome);
                     }
                     // The outcome is shown to the player either way; only a rejected apply is also
                     // logged.
-                    if (!changed)
+                    if (!applied)
                     {
                         Jotunn.Logger.LogWarning(__instance.gameObject.name + ": Meat Rack appearance editor apply rejected: " + outcome);
                     }
@@ -110,13 +110,13 @@ namespace DynamicStorageMeatRack
                 MeatRackVisual visual = __instance.GetComponent<MeatRackVisual>();
                 // This is only reached while the rack is hovered, so the debug focus follows
                 // whichever rack the player is looking at.
-                if ((bool)visual && plugin.AdvancedHookDebugEnabled)
+                if (visual && plugin.AdvancedHookDebugEnabled)
                 {
                     visual.SetHookDebugFocus();
                 }
                 // The focus call above runs on every hover, but the cycle and toggle keys are
                 // checked only once per frame, for the same reason as the R key.
-                if ((bool)visual && plugin.AdvancedHookDebugEnabled && Time.frameCount != lastHookDebugFrame)
+                if (visual && plugin.AdvancedHookDebugEnabled && Time.frameCount != lastHookDebugFrame)
                 {
                     string hookMessage = null;
                     if (Input.GetKeyDown(KeyCode.RightBracket))
@@ -139,7 +139,7 @@ namespace DynamicStorageMeatRack
                         Player localPlayer = Player.m_localPlayer;
                         if (localPlayer)
                         {
-                            localPlayer.Message(MessageHud.MessageType.Center, hookMessage, 0, null);
+                            localPlayer.Message(MessageHud.MessageType.Center, hookMessage);
                         }
                     }
                 }

@@ -79,14 +79,14 @@ namespace DynamicStorageMeatRack
             Sprite headerIcon = LoadHeaderIcon();
             if (headerIcon)
             {
-                GameObject image = UiFactory.Block("ButchersHallIcon", iconFrame.transform,
+                GameObject iconObject = UiFactory.Block("ButchersHallIcon", iconFrame.transform,
                     Vector2.zero, 88, 88, Color.white);
-                Image icon = image.GetComponent<Image>();
+                Image icon = iconObject.GetComponent<Image>();
                 icon.sprite = headerIcon;
                 icon.preserveAspect = true;
                 icon.raycastTarget = false;
                 // Putting the icon first keeps it beneath the frame's outline edges.
-                image.transform.SetAsFirstSibling();
+                iconObject.transform.SetAsFirstSibling();
             }
             UiFactory.Label("DYNAMICSTORAGE BUTCHER'S HALL", panel.transform,
                 new Vector2(-95, 301), 540, 32, 20, TextAnchor.MiddleLeft,
@@ -152,9 +152,9 @@ namespace DynamicStorageMeatRack
                         // is shown.
                         Type conversion = Type.GetType(
                             "UnityEngine.ImageConversion, UnityEngine.ImageConversionModule");
-                        System.Reflection.MethodInfo loading = conversion?.GetMethod(
+                        System.Reflection.MethodInfo loadImage = conversion?.GetMethod(
                             "LoadImage", new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) });
-                        if (loading == null || !(bool)loading.Invoke(null,
+                        if (loadImage == null || !(bool)loadImage.Invoke(null,
                             new object[] { texture, memory.ToArray(), true }))
                         {
                             // On a failed decode the texture is destroyed so it does not leak.
@@ -661,10 +661,9 @@ namespace DynamicStorageMeatRack
 
         private void AddMeatButton(string prefab, float y, int column)
         {
-            string selected = prefab;
             Button item = UiFactory.CleanButton(MeatCatalog.DisplayName(prefab), rackListRoot,
                 new Vector2(column == 0 ? -210 : 210, y), 370, 36,
-                () => ShowMeatPage(selected));
+                () => ShowMeatPage(prefab));
             UiFactory.OutlineBox("AppearanceChoiceBorder", item.transform, Vector2.zero,
                 370, 36, new Color(.55f, .4f, .22f, .65f), 1f);
             meatListObjects.Add(item.gameObject);
