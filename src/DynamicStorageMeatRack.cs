@@ -42,7 +42,7 @@ namespace DynamicStorageMeatRack
     }
 
     /// <summary>
-    /// A default instance has zero scale and Unassigned-free defaults: first members Auto and
+    /// A default instance has zero scale and the first enum members: Auto and
     /// OccupiedSlots25Percent.
     /// </summary>
     internal struct MeatRackEditorState

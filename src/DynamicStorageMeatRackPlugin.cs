@@ -199,7 +199,7 @@ namespace DynamicStorageMeatRack
             Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
-        private static void TryInstallHook(string name, System.Action install)
+        private static void TryInstallHook(string name, Action install)
         {
             try { install(); }
             catch (Exception ex) { Jotunn.Logger.LogError("Meat Rack " + name + " hook failed: " + ex); }
@@ -776,7 +776,7 @@ namespace DynamicStorageMeatRack
                 int hookNumber = index + 1;
                 string section = "Advanced Debug - Hook Anchor " + hookNumber;
                 HookAnchorConfigEntries entries = new HookAnchorConfigEntries();
-                UnityEngine.Vector3 defaultOffset = DefaultHookAnchorOffsets[index];
+                Vector3 defaultOffset = DefaultHookAnchorOffsets[index];
 
                 entries.OffsetX = Config.Bind(
                     section,
@@ -931,7 +931,7 @@ namespace DynamicStorageMeatRack
                 // Unrecognized strings, such as a hand-edited config value, fall back to the 50%
                 // default.
                 default:
-                    return LooksFullAtMode.OccupiedSlots50Percent;
+                    return LooksFullAtMode.Default;
             }
         }
 
@@ -1026,15 +1026,15 @@ namespace DynamicStorageMeatRack
             if (!functionalPiece || !functionalView || !functionalWear || !functionalContainer || functionalColliders.Length == 0)
             {
                 Logger.LogError("Could not create Meat Rack: '" + FunctionalBaseName + "' was not the expected complete container " +
-                    "(Piece=" + Bool(functionalPiece) + ", ZNetView=" + Bool(functionalView) + ", WearNTear=" + Bool(functionalWear) +
-                    ", Container=" + Bool(functionalContainer) + ", Colliders=" + functionalColliders.Length + ").");
+                    "(Piece=" + YesNo(functionalPiece) + ", ZNetView=" + YesNo(functionalView) + ", WearNTear=" + YesNo(functionalWear) +
+                    ", Container=" + YesNo(functionalContainer) + ", Colliders=" + functionalColliders.Length + ").");
                 return;
             }
 
             if (!rackPiece || rackRenderers.Length == 0)
             {
                 Logger.LogError("Could not create Meat Rack: '" + RackVisualSourceName + "' did not expose the expected visual piece " +
-                    "(Piece=" + Bool(rackPiece) + ", Renderers=" + rackRenderers.Length + ").");
+                    "(Piece=" + YesNo(rackPiece) + ", Renderers=" + rackRenderers.Length + ").");
                 return;
             }
 
@@ -1102,8 +1102,8 @@ namespace DynamicStorageMeatRack
             }
             else
             {
-                width = 10;
-                height = 10;
+                width = MeatRackCapacity.MigrationEnvelopeWidth;
+                height = MeatRackCapacity.MigrationEnvelopeHeight;
             }
 
             container.m_width = width;
@@ -1169,7 +1169,7 @@ namespace DynamicStorageMeatRack
 
             registeredPrefab = meatRackPrefab;
             MeatRackUnlocks.RegisterPiece(placementPiece);
-            Logger.LogInfo("Registered Meat Rack 1.1.0: functionalRoot='" + FunctionalBaseName + "', visualSource='" + RackVisualSourceName + "', " +
+            Logger.LogInfo("Registered Meat Rack " + PluginVersion + ": functionalRoot='" + FunctionalBaseName + "', visualSource='" + RackVisualSourceName + "', " +
                 "preservedContainerColliders=" + functionalColliders.Length + ", sourceRackColliders=" + rackColliders.Length + ", " +
                 "reconstructedRackBlockingColliders=" + collisionResult.ReconstructedColliderCount + ", skippedRackTriggers=" + collisionResult.TriggerColliderCount + ", " +
                 "hiddenContainerRenderers=" + hiddenContainerRenderers + ", rackMeshRenderers=" + rackMeshRendererCount + ", rackSkinnedRenderers=" + rackSkinnedRendererCount + ", " +
@@ -1284,7 +1284,7 @@ namespace DynamicStorageMeatRack
             if (value == 60) return 60;
             // Unlike NormalizeStorageCapacity, any unlisted value maps to 80 here, so the default
             // grid case is the largest (8x10) rather than a shrunk one.
-            return 80;
+            return MeatRackCapacity.MaximumRecoveryCapacity;
         }
 
         /// <summary>
@@ -1319,7 +1319,7 @@ namespace DynamicStorageMeatRack
             return new Vector3(value.x * multiplier, value.y * multiplier, value.z * multiplier);
         }
 
-        private static string Bool(UnityEngine.Object value)
+        private static string YesNo(UnityEngine.Object value)
         {
             return value ? "yes" : "no";
         }
